@@ -1,0 +1,28 @@
+using System.Runtime.InteropServices;
+
+namespace MovieMaker.TemplateModule
+{
+    public static class Win32
+    {
+        /// <summary>
+        /// Sequential layout keeps the two 32-bit fields in native POINT order.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct POINT
+        {
+            /// <summary>
+            ///X 坐标点
+            /// </summary>
+            public int X;
+            /// <summary>
+            /// Y坐标点
+            /// </summary>
+            public int Y;
+        }
+        /// <summary>
+        /// Fills the point with the cursor position in screen coordinates.
+        /// </summary>
+        [DllImport("user32.dll")]
+        public static extern bool GetCursorPos(ref POINT point);
+    }
+}
