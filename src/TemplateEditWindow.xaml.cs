@@ -47,9 +47,7 @@ using System.Windows.Media;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using Sildier = System.Windows.Forms.VScrollBar;
-using Range = MovieMaker.Models.JsonModels.Range;
 using MovieMaker.Bll.Interfaces;
-using MovieMaker.Permission.EncryptionService;
 
 namespace MovieMaker.TemplateModule
 {

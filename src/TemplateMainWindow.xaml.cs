@@ -7,7 +7,7 @@ using MovieMaker.MVVM;
 using MovieMaker.TemplateModule.Storage;
 using MovieMaker.TemplateModule.ViewModels;
 using MovieMaker.UICommon.Infrastructure;
-using MVVMLight.Messaging;
+using GalaSoft.MvvmLight.Messaging;
 using System;
 using System.Drawing;
 using System.Windows;

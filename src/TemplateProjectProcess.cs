@@ -432,7 +432,7 @@ namespace MovieMaker.TemplateModule
                     }
                 }
             }
-            var textSerializer = SerializerFactory.GetSerilizer(SerializerProviderType.LocalXmlFile, m_logger);
+            var textSerializer = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, m_logger);
             // If no serializer is returned, no text file is written and no error is raised.
             if (textSerializer != null)
             {

@@ -13,7 +13,6 @@ using MovieMaker.LogFactory;
 using MovieMaker.LogFactory.ITF;
 using MovieMaker.Models.Model.EnumType;
 using MovieMaker.PropertyEditModule.Components.FontPropertyEdit;
-using MovieMaker.TemplateModule.Converters;
 using MovieMaker.TemplateModule.Utls;
 using MovieMaker.TemplateModule.ViewModels;
 using MovieMaker.UICommon.Dialog;
@@ -1203,7 +1202,7 @@ namespace MovieMaker.TemplateModule
         {
             if (PlayManager == null)
                 return;
-            if (PlayManager.Status == PlayStatus.Forward)
+            if (PlayManager.Status == PlayStatus.Play)
             {
                 PlayManager.Pause();
             }
@@ -1420,7 +1419,7 @@ namespace MovieMaker.TemplateModule
             {
                 return;
             }
-            if (PlayManager != null && PlayManager.Status == PlayStatus.Forward)
+            if (PlayManager != null && PlayManager.Status == PlayStatus.Play)
             {
                 PlayManager.Pause();
             }
@@ -1739,7 +1738,7 @@ namespace MovieMaker.TemplateModule
             switch (PlayManager.Status)
             {
                 //播放
-                case PlayStatus.Forward:
+                case PlayStatus.Play:
                     ShowTextEditView();
                     break;
                 //暂停

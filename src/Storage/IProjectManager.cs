@@ -1,16 +1,7 @@
 using MovieMaker.Communication;
-using MovieMaker.GAService;
 using MovieMaker.LogFactory;
 using MovieMaker.Models.Model;
 using MovieMaker.Models.Model.ProjectManagementModel;
-using MovieMaker.MVVM.User;
-using MovieMaker.PermissionService;
-using MovieMaker.TemplateModule.View;
-using MovieMaker.UICommon.Controls;
-using MovieMaker.UICommon.MyWindow.MyWindow;
-using MovieMaker.UICommon.Util;
-using MovieMaker.UICommon.Util.MessageUtils;
-using MovieMaker.UICommon.ViewModel;
 using System.Windows;
 using System.Windows.Forms;
 

@@ -121,7 +121,7 @@ namespace MovieMaker.TemplateModule.Storage
                 tplXmlModel.CsharpFile = Path.GetFileName(projectManager.CurrentProject.CsharpProjectSavePath);
 
                 //获取序列化的工厂
-                ISerializer serializer = SerializerFactory.GetSerilizer(SerializerProviderType.XmlSerializer, m_logger);
+                ISerializer serializer = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, m_logger);
                 if (serializer == null)
                 {
                     return false;

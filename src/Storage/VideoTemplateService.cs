@@ -95,7 +95,7 @@ namespace MovieMaker.TemplateModule.Storage
                 File.Copy(pModel.CppProjectSavePath, cppSavePath, true);
                 File.Copy(pModel.CsharpProjectSavePath, cSharpSavePath, true);
 
-                var serializer = SerializerFactory.GetSerilizer( SerializerProviderType.XmlSerializerProvider,m_logger);
+                var serializer = SerializerFactory.GetSerilizer( SerializerProviderType.Xml,m_logger);
                 if (serializer == null)
                     return false;
                 var filePath = Path.Combine(tmpTPlPath, tplEntity.BinFile);
@@ -191,7 +191,7 @@ namespace MovieMaker.TemplateModule.Storage
                 {
                     
                     clip.EffectIDs = string.Join(",", c.EffectIds.Select(n => n.ID));
-                    var imgFilters = c.EffectIds.Where(n => n.RawModel._Type == Models.MaterialType.Img).ToList();
+                    var imgFilters = c.EffectIds.Where(n => n.RawModel._Type == MovieMaker.Models.MaterialType.Img).ToList();
                     if (imgFilters != null && imgFilters.Count != 0)
                     {
                         imgFilters.ForEach(t =>

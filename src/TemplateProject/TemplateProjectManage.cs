@@ -9,7 +9,6 @@ using MovieMaker.LogFactory.ITF;
 using MovieMaker.Models;
 using MovieMaker.Models.Interfaces;
 using MovieMaker.Models.JsonModels;
-using MovieMaker.Models.Model.Medias;
 using MovieMaker.Models.Model.ProjectManagementModel;
 using MovieMaker.Models.Model.Templates;
 using MovieMaker.TemplateModule.Storage;
@@ -585,7 +584,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
                 _DialogService.ShowMessageDialog(new DialogOptions
                 {
                     DialogTitle = "Error",
-                    Buttons = ButtonType.Ok,
+                    Buttons = ButtonType.OK,
                     DialogMessage = message.ToString()
                 });
             }, msg);

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Windows.Input;
 using MovieMaker.Bll.Interfaces;
-using MovieMaker.Bll.Managers;
 using MovieMaker.Bll.Services;
 using MovieMaker.Communication;
 using MovieMaker.Communication.ITF;
@@ -21,7 +20,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
-using MovieMaker.TemplateModule.Windows;
 using MovieMaker.Infrastructure.Interfaces;
 using MovieMaker.Common.Utls;
 using System.Drawing;
@@ -46,7 +44,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         public TemplateEditViewModel TplEidtVm { get; private set; }
 
 
-        public Models.Model.Templates.ClipNode BoxModel { get; private set; }
+        public MovieMaker.Models.Model.Templates.ClipNode BoxModel { get; private set; }
 
 
         public int OffsetFrame { get; set; }
@@ -781,7 +779,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             {
                 CmdImportAdpter(files);
                 CanTrim = files.Category == MediaType.Videos;
-                this.m_userOperateData.SourceMateriaOperate(OperateCommand.IMPORT, files.DisplayName, files.FileFormat, files.FileSize.ToString(), files.Width.ToString() + '*' + files.Height.ToString(), files.FpsLength, "Template import material", files);
+                this.m_userOperateData.SourceMateriaOperate(OperateCommand.Import, files.DisplayName, files.FileFormat, files.FileSize.ToString(), files.Width.ToString() + '*' + files.Height.ToString(), files.FpsLength, "Template import material", files);
                 return;
             }
             // The media service name depends on file type: freeimage for pictures and avformat
@@ -838,7 +836,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             IsUserImport = true;
             // Forced collection after a media swap.
             System.GC.Collect();
-            this.m_userOperateData.SourceMateriaOperate(OperateCommand.IMPORT, files.DisplayName, files.FileFormat, files.FileSize.ToString(), files.Width.ToString() + '*' + files.Height.ToString(), files.FpsLength, "Template import material", files);
+            this.m_userOperateData.SourceMateriaOperate(OperateCommand.Import, files.DisplayName, files.FileFormat, files.FileSize.ToString(), files.Width.ToString() + '*' + files.Height.ToString(), files.FpsLength, "Template import material", files);
             AfterHandler?.Invoke(this, "");
             TplEidtVm.Changed = true;
         }

@@ -140,15 +140,15 @@ namespace MovieMaker.TemplateModule.ViewModels
                 this.CanNext = true;
                 switch (value)
                 {
-                    case PlayStatus.Playing:
+                    case PlayStatus.Play:
                         this.PlayButtonVisibility = Visibility.Collapsed;
                         this.PauseButtonVisibility = Visibility.Visible;
                         break;
-                    case PlayStatus.Paused:
+                    case PlayStatus.Pause:
                         this.PlayButtonVisibility = Visibility.Visible;
                         this.PauseButtonVisibility = Visibility.Collapsed;
                         break;
-                    case PlayStatus.Stopped:
+                    case PlayStatus.Stop:
                         this.PlayButtonVisibility = Visibility.Visible;
                         this.PauseButtonVisibility = Visibility.Collapsed;
                         this.CanBack = false;
@@ -347,12 +347,12 @@ namespace MovieMaker.TemplateModule.ViewModels
                 // which only changes when the status event fires.
                 switch (m_playMgr.Status)
                 {
-                    case PlayStatus.Playing:
+                    case PlayStatus.Play:
                         PlayButtonVisibility = Visibility.Visible;
                         PauseButtonVisibility = Visibility.Collapsed;
                         m_playMgr.Pause();
                         break;
-                    case PlayStatus.Paused:
+                    case PlayStatus.Pause:
                     {
                         this.PlayButtonVisibility = Visibility.Collapsed;
                         this.PauseButtonVisibility = Visibility.Visible;
@@ -361,7 +361,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                         m_playMgr.Play(frame);
                         break;
                     }
-                    case PlayStatus.Stopped:
+                    case PlayStatus.Stop:
                     {
                         this.PlayButtonVisibility = Visibility.Collapsed;
                         this.PauseButtonVisibility = Visibility.Visible;
@@ -400,7 +400,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         /// TotalProgress is set before PlayProgress, so the CanBack value from the current frame is
         /// the one that remains.
         /// </summary>
-        private void M_playMgr_OnPlayProgressChanged(object sender, Models.Model.PlayProgressInfo e)
+        private void M_playMgr_OnPlayProgressChanged(object sender, MovieMaker.Models.Model.PlayProgressInfo e)
         {
             this.TotalProgress = e.TotalFrameNo;
             this.PlayProgress = e.CurrentFrameNo;

@@ -39,7 +39,7 @@ using MovieMaker.Models.Model.Templates;
 using MovieMaker.GAService.ITF;
 using MovieMaker.GAService.Models.Template;
 using System.Reflection;
-using MVVMLight.Messaging;
+using GalaSoft.MvvmLight.Messaging;
 
 namespace MovieMaker.TemplateModule.ViewModels
 {

@@ -22,7 +22,7 @@ namespace MovieMaker.TemplateModule.Storage.ProjectData
             {
                 foreach (AddClipContent clipContent in track.Segments)
                 {
-                    if (clipContent.RawModel._Type == Models.MaterialType.Element)
+                    if (clipContent.RawModel._Type == MovieMaker.Models.MaterialType.Element)
                         this.UpdateElementsResizeProperty(clipContent, aspectRatioModel);
                 }
             }
