@@ -106,6 +106,7 @@ namespace MovieMaker.Bll.Services
                 foreach (var clip in entity.Stages.SelectMany(s => s.Clips))
                 {
                     clip.NullFile = Absolute(dir, clip.NullFile ?? entity.NullFile);
+                    clip.Html = Absolute(dir, clip.Html);
                 }
                 string preview = Path.Combine(dir, "preview.html");
                 return new TemplateModel
