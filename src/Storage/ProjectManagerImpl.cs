@@ -1621,6 +1621,10 @@ namespace MovieMaker.TemplateModule.Storage
                 throw new ArgumentNullException("save recent project fail");                
             }
 
+            // The template is generated from the two project files, so before ProjectFileAllMove
+            // moves them away.
+            this.SaveAsTemplate(project);
+
             //保证项目相关文件置入目标保存路径，并压缩工程
             bool isMoveSuccess = ProjectFileAllMove(project);
 
@@ -1641,8 +1645,6 @@ namespace MovieMaker.TemplateModule.Storage
 
                 DeleteAutoSaveProject(DateTime.UtcNow, backupProjectDir);
             }
-
-            this.SaveAsTemplate(project);
         }
 
         private bool VerifyProjectData(CsharpProjectModel project, string cppProjectFile)
@@ -1720,21 +1722,18 @@ namespace MovieMaker.TemplateModule.Storage
             const string IS_TPL = "IsTpl";
             
             // Template generation only happens when the application config has IsTpl set to "1".
-            // It runs on a background task after the save returns, and its errors are not seen
-            // here.
+            // It runs within the save, while the project files are still in place; its errors
+            // are logged by the service and not seen here.
             Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
             if (config.AppSettings.Settings.AllKeys.Contains(IS_TPL) && config.AppSettings.Settings[IS_TPL].Value == "1")
             {
-                Task.Run(() => 
+                var service = m_videoTemplateService;
+                //生成模板
+                if (service.GenerateTemplate("tpl_" + DateTime.Now.ToString("yyyyMMddHHmmssffff"), project))
                 {
-                    var service = m_videoTemplateService;
-                    //生成模板
-                    if (service.GenerateTemplate("tpl_" + DateTime.Now.ToString("yyyyMMddHHmmssffff"), project))
-                    {
-                        service.OpenTplPath();
-                    }
-                });
+                    service.OpenTplPath();
+                }
             }
         }
 
