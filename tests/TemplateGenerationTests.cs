@@ -1,0 +1,110 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MovieMaker.Bll.Services;
+using MovieMaker.Common.Utls;
+using MovieMaker.Models;
+using MovieMaker.Models.JsonModels;
+using MovieMaker.Models.Model.ProjectManagementModel;
+using MovieMaker.TemplateModule.Storage;
+using Xunit;
+
+namespace MovieMaker.TemplateModule.Tests
+{
+    /// <summary>
+    /// Job 20: a saved project becomes a template, which the repository then lists.
+    /// </summary>
+    public class TemplateGenerationTests
+    {
+        /// <summary>
+        /// A project of two clips, the second with a text effect, and background music.
+        /// </summary>
+        internal static ProjectManagementModel Project(TestFiles files, bool withMusic = true)
+        {
+            string page = files.Write("effects/page.html", "<div class=\"caption\">Hi</div>");
+            files.Write("effects/page_customize.html", "<div class=\"caption\">Hi</div>");
+            var log = new OperationLog();
+            log._Audios.Add(new AudioClipContent
+            {
+                ClipData = new AddClipContent { RawModel = new MaterialModel { PreviewPath = Path.Combine(files.Folder, "music.mp3") } }
+            });
+            if (withMusic)
+            {
+                files.Write("music.mp3", "music");
+            }
+            log._videos.Add(new AddClipContent
+            {
+                ID = "c1", In = "0", Out = "250", Index = 0,
+                RawModel = new MaterialModel { ThumImagePath = files.Png("thumb.png"), PreviewPath = files.Png("a.png") }
+            });
+            var text = new AddFilterContent
+            {
+                ID = "t1",
+                RawModel = new MaterialModel { _Type = MaterialType.Img, TextType = "Title" },
+                Property = new Dictionary<object, object> { { "resource", page } }
+            };
+            log._videos.Add(new AddClipContent
+            {
+                ID = "c2", In = "0", Out = "125", Index = 1,
+                RawModel = new MaterialModel { ThumImagePath = files.Png("thumb2.png"), PreviewPath = files.Png("b.png") },
+                EffectIds = new List<AddFilterContent> { text }
+            });
+            var project = new ProjectManagementModel
+            {
+                CppProjectSavePath = files.Write("project.xml", "<MovieMaker />"),
+                CsharpProjectSavePath = files.Write("Holiday.mmm", "csharp")
+            };
+            project._OperationLogs.Add(log);
+            return project;
+        }
+
+        [Fact]
+        public void GenerateTemplate_WritesDescriptorAndCopiesFiles_AndRepositoryListsIt()
+        {
+            using (var files = new TestFiles())
+            {
+                var service = new VideoTemplateService(new ListLog());
+
+                Assert.True(service.GenerateTemplate("tpl_job20", Project(files)));
+
+                string dir = Path.Combine(PathUtils.CachePath, "TmpTpl", "tpl_job20");
+                Assert.Equal(dir, service.SavePath);
+                foreach (string name in new[] { "tpl_job20.xml", "tpl_job20.png", "music.mp3", "project.xml", "Holiday.mmm", "page.html", "page_customize.html", "b.png" })
+                {
+                    Assert.True(File.Exists(Path.Combine(dir, name)), name);
+                }
+
+                // The repository reads the template from a category folder of the templates folder.
+                string templates = Path.Combine(files.Folder, "Templates");
+                FileSystem.CopyFolder(dir, Path.Combine(templates, "Travel", "tpl_job20"), null);
+                var model = new TemplateRepository(new ListLog(), templates).GetAllTpls().Single();
+
+                Assert.Equal("tpl_job20", model.Name);
+                Assert.Equal("Travel", model.TpCatelog);
+                Assert.True(File.Exists(model.ProjectFile));
+                Assert.True(File.Exists(model.CppProjectFile));
+                Assert.True(File.Exists(model.BgMusic));
+                var clips = model.Stages.Single().Clips;
+                Assert.Equal(new[] { "c1", "c2" }, clips.Select(c => c.ID));
+                Assert.Equal("00:10", clips[0].Time);
+                Assert.True(clips[0].CanReplace);
+                Assert.True(File.Exists(clips[0].NullFile));
+                Assert.False(clips[1].CanReplace);
+                Assert.Equal(Path.Combine(templates, "Travel", "tpl_job20", "b.png"), clips[1].NullFile);
+                Assert.True(File.Exists(clips[1].Html));
+            }
+        }
+
+        [Fact]
+        public void GenerateTemplate_FailsWithoutTheMusicFile()
+        {
+            using (var files = new TestFiles())
+            {
+                var log = new ListLog();
+
+                Assert.False(new VideoTemplateService(log).GenerateTemplate("tpl_nomusic", Project(files, withMusic: false)));
+                Assert.Contains(log.Lines, l => l.StartsWith("Warn"));
+            }
+        }
+    }
+}
