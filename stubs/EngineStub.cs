@@ -1,6 +1,6 @@
 // Stand-in for the engine, the separate program that decodes, previews and renders video.
-// It runs in-process, renders and plays nothing, and sends nothing anywhere: each started port
-// answers every command with success, leaves behind the files the module then looks for (the
+// It runs in-process, renders and plays nothing, and sends nothing anywhere: each port answers
+// every command with success until it is stopped (Start runs it again), leaves behind the files the module then looks for (the
 // engine project for SAVE_PROJECT, a blank PNG for SNAPPIC), and answers the play manager and
 // the export from what it was sent. What only a real engine knows of a media file it does not.
 using System;
@@ -24,7 +24,7 @@ namespace MovieMaker.Stubs
         private const string Failure = "{\"result\":false}";
 
         private readonly object m_lock = new object();
-        private readonly HashSet<EPort> m_ports = new HashSet<EPort>();
+        private readonly HashSet<EPort> m_stopped = new HashSet<EPort>();
         private readonly Dictionary<EPort, int> m_lengths = new Dictionary<EPort, int>();
 
         public CommandModel BuildCommand(MovieCommand command, object content = null, bool isSync = false)
@@ -41,7 +41,7 @@ namespace MovieMaker.Stubs
         {
             lock (m_lock)
             {
-                m_ports.Add(port);
+                m_stopped.Remove(port);
             }
             return true;
         }
@@ -50,7 +50,7 @@ namespace MovieMaker.Stubs
         {
             lock (m_lock)
             {
-                m_ports.Remove(port);
+                m_stopped.Add(port);
                 m_lengths.Remove(port);
             }
         }
@@ -59,7 +59,7 @@ namespace MovieMaker.Stubs
         {
             lock (m_lock)
             {
-                if (!m_ports.Contains(port))
+                if (m_stopped.Contains(port))
                 {
                     return Failure;
                 }
