@@ -54,6 +54,12 @@ namespace MovieMaker.TemplateModule.Tests
             Assert.Equal(250, player.CurrentFrameNo);
             Assert.Equal(new List<PlayStatus> { PlayStatus.Pause, PlayStatus.Play, PlayStatus.Pause }, statuses);
             Assert.True(player.SetVolume(0.4));
+
+            player.Play(0);
+            Thread.Sleep(100);
+            player.Stop();
+            Assert.Equal(PlayStatus.Stop, player.Status);
+            Assert.Equal(0, player.CurrentFrameNo);
         }
 
         [Fact]

@@ -102,10 +102,9 @@ namespace MovieMaker.Bll.Services
 
         public void Pause()
         {
-            int frame = CurrentFrameNo;
             StopTimer();
-            Send(MovieCommand.Pause, new { Frame = frame });
             SetStatus(PlayStatus.Pause);
+            Send(MovieCommand.Pause, new { Frame = CurrentFrameNo });
             RaiseProgress();
         }
 
@@ -113,11 +112,7 @@ namespace MovieMaker.Bll.Services
         {
             StopTimer();
             Send(MovieCommand.Stop, null);
-            lock (m_lock)
-            {
-                m_currentFrameNo = 0;
-            }
-            SetStatus(PlayStatus.Stop);
+            SetStatus(PlayStatus.Stop, 0);
             RaiseProgress();
         }
 
@@ -177,11 +172,7 @@ namespace MovieMaker.Bll.Services
             if (CurrentFrameNo >= TotalFrameNo)
             {
                 StopTimer();
-                lock (m_lock)
-                {
-                    m_currentFrameNo = TotalFrameNo;
-                }
-                SetStatus(PlayStatus.Stop);
+                SetStatus(PlayStatus.Stop, TotalFrameNo);
             }
             RaiseProgress();
         }
@@ -190,20 +181,21 @@ namespace MovieMaker.Bll.Services
         {
             lock (m_lock)
             {
-                m_currentFrameNo = CurrentFrameNo;
                 m_timer?.Dispose();
                 m_timer = null;
             }
         }
 
-        private void SetStatus(PlayStatus status)
+        /// <summary>
+        /// Leaving Play freezes the clock-reckoned frame, or puts it at the given frame.
+        /// </summary>
+        private void SetStatus(PlayStatus status, int? frame = null)
         {
             lock (m_lock)
             {
                 if (status != PlayStatus.Play)
                 {
-                    // Freeze the clock-reckoned frame before leaving Play.
-                    m_currentFrameNo = CurrentFrameNo;
+                    m_currentFrameNo = frame ?? CurrentFrameNo;
                 }
                 Status = status;
             }
