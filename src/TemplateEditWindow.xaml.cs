@@ -141,8 +141,6 @@ namespace MovieMaker.TemplateModule
             // player and the bindings are set up by the overload that takes a
             // TemplateEditViewModel.
             this.InitializeComponent();
-            // "Create Template" is offered only where the IsTpl setting allows templates to be made.
-            this.btnCreatePhotoTpl.Visibility = System.Configuration.ConfigurationManager.AppSettings["IsTpl"] == "1" ? Visibility.Visible : Visibility.Collapsed;
             this._projectManager = projectManager;
             this.Owner = Application.Current.MainWindow;
             isupdate = 0;

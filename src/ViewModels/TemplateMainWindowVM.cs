@@ -779,6 +779,8 @@ file is corrupted or is too short.");
                 Title = item.DisplayName,
                 Type = (clipVm.TpContentInfo as AddClipContent).Type,
                 TrackID = clipVm.TpContentInfo.TrackID,
+                BeginTime = (clipVm.TpContentInfo as AddClipContent).BeginTime,
+                EndTime = (clipVm.TpContentInfo as AddClipContent).EndTime,
                 RawModel = item,
                 IndexOld = clipIndex
             };
