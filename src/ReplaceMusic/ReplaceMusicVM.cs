@@ -16,7 +16,7 @@ namespace MovieMaker.TemplateModule.ReplaceMusic
 {
     /// <summary>
     /// Replaces the project's background music: the default audio clip points at the new file,
-    /// cut to the project's length, and the player gets the matching AlterClip.
+    /// cut to the project's length, and the player gets the matching AddClip or AlterClip.
     /// </summary>
     public class ReplaceMusicVM : IDisposable
     {
@@ -55,11 +55,12 @@ namespace MovieMaker.TemplateModule.ReplaceMusic
                 return false;
             }
             var audio = log._DefaultAudio ?? log._Audios.FirstOrDefault();
-            if (audio == null)
+            bool isNew = audio == null;
+            if (isNew)
             {
                 audio = new AudioClipContent
                 {
-                    ClipData = new AddClipContent { ID = Guid.NewGuid().ToString("N"), TrackID = "Track1", Type = ClipType.audio.ToString(), MltService = "avformat" }
+                    ClipData = new AddClipContent { ID = Guid.NewGuid().ToString("N"), TrackID = "AudioTrack0", Type = ClipType.audio.ToString(), MltService = "avformat" }
                 };
                 log._Audios.Add(audio);
             }
@@ -78,16 +79,18 @@ namespace MovieMaker.TemplateModule.ReplaceMusic
                 PreviewPath = MusicFile,
                 _Type = MaterialType.Music,
                 Category = MediaType.Musics,
-                FpsLength = m_totalProgress
+                FpsLength = m_totalProgress + 1
             };
             clip.Resource = MusicFile;
             clip.Title = info.Name;
             clip.In = "0";
-            clip.Out = Math.Max(0, m_totalProgress - 1).ToString();
+            // m_totalProgress is the last frame's number.
+            clip.Out = m_totalProgress.ToString();
             clip.BeginTime = 0;
-            clip.EndTime = Math.Max(0, m_totalProgress - 1);
+            clip.EndTime = m_totalProgress;
 
-            var command = m_ipcContainer.BuildCommand(MovieCommand.AlterClip, clip.ToAlterClip(clip.In, clip.Out, clip.Index));
+            // A new clip is added to the editor's audio track; an existing one is altered.
+            var command = isNew ? m_ipcContainer.BuildCommand(MovieCommand.AddClip, clip) : m_ipcContainer.BuildCommand(MovieCommand.AlterClip, clip.ToAlterClip(clip.In, clip.Out, clip.Index));
             bool result = m_ipcContainer.Send(EPort.PlayWindow, command, 60000).ToBoolean();
             m_logger.Log(LogType.Info, string.Format("replace music {0}: {1}", result, command));
             if (result)

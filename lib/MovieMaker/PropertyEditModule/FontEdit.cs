@@ -49,8 +49,6 @@ namespace MovieMaker.PropertyEditModule.Components.FontPropertyEdit
     /// </summary>
     public class FontEditManagement
     {
-        private static readonly Regex s_caption = new Regex("(<div[^>]*class=\"caption\"[^>]*>)(.*?)(</div>)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-        private static readonly Regex s_br = new Regex("<br\\s*/?>", RegexOptions.IgnoreCase);
         private readonly ILog m_logger;
 
         public FontEditManagement(ILog logger)
@@ -74,7 +72,6 @@ namespace MovieMaker.PropertyEditModule.Components.FontPropertyEdit
             SelectItem = item;
             SelectionStart = 0;
             SelectionLength = 0;
-            TextSelectionChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public void AddText(int line, int offset, string text)
@@ -126,9 +123,9 @@ namespace MovieMaker.PropertyEditModule.Components.FontPropertyEdit
                 return new List<FontCanvasItem>();
             }
             items = new List<FontCanvasItem>();
-            foreach (Match match in s_caption.Matches(File.ReadAllText(htmlPath)))
+            foreach (Match match in CaptionPage.Caption.Matches(File.ReadAllText(htmlPath)))
             {
-                string text = WebUtility.HtmlDecode(s_br.Replace(match.Groups[2].Value.Trim(), "\r\n"));
+                string text = WebUtility.HtmlDecode(CaptionPage.LineBreak.Replace(match.Groups[2].Value.Trim(), "\r\n"));
                 var item = new FontCanvasItem { Tag = id, TextContent = text };
                 string openTag = match.Groups[1].Value;
                 Canvas.SetLeft(item, Style(openTag, "left"));
@@ -149,24 +146,14 @@ namespace MovieMaker.PropertyEditModule.Components.FontPropertyEdit
         }
 
         /// <summary>
-        /// Writes the items' texts, in order, into the page's captions.
+        /// Writes the items' texts, in order, into the page's captions, and into its "_fullscreen"
+        /// copy where there is one, which the export reads.
         /// </summary>
         public void SaveHtmlDocument(IEnumerable<FontCanvasItem> items, string htmlPath)
         {
             try
             {
-                var texts = items.Select(i => i.TextContent).ToList();
-                int index = 0;
-                string html = s_caption.Replace(File.ReadAllText(htmlPath), m =>
-                {
-                    if (index >= texts.Count)
-                    {
-                        return m.Value;
-                    }
-                    string lines = string.Join("<br/>", texts[index++].Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(WebUtility.HtmlEncode));
-                    return m.Groups[1].Value + lines + m.Groups[3].Value;
-                });
-                File.WriteAllText(htmlPath, html);
+                CaptionPage.Save(items.Select(i => i.TextContent).ToList(), htmlPath);
             }
             catch (Exception ex)
             {
@@ -196,6 +183,39 @@ namespace MovieMaker.PropertyEditModule.Components.FontPropertyEdit
         {
             var match = Regex.Match(tag, property + "\\s*:\\s*([0-9.]+)px", RegexOptions.IgnoreCase);
             return match.Success ? double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+        }
+    }
+
+    /// <summary>
+    /// The captions of a text effect's page, without WPF: each &lt;div class="caption"&gt; holds one
+    /// caption, its lines split by &lt;br/&gt;.
+    /// </summary>
+    public static class CaptionPage
+    {
+        internal static readonly Regex Caption = new Regex("(<div[^>]*class=\"caption\"[^>]*>)(.*?)(</div>)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+        internal static readonly Regex LineBreak = new Regex("<br\\s*/?>", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// Writes the texts, in order, into the page's captions, and into its "_fullscreen" copy
+        /// where there is one.
+        /// </summary>
+        public static void Save(IList<string> texts, string htmlPath)
+        {
+            string fullscreen = Path.Combine(Path.GetDirectoryName(htmlPath), Path.GetFileNameWithoutExtension(htmlPath) + "_fullscreen" + Path.GetExtension(htmlPath));
+            foreach (string page in File.Exists(fullscreen) ? new[] { htmlPath, fullscreen } : new[] { htmlPath })
+            {
+                int index = 0;
+                string html = Caption.Replace(File.ReadAllText(page), m =>
+                {
+                    if (index >= texts.Count)
+                    {
+                        return m.Value;
+                    }
+                    string lines = string.Join("<br/>", texts[index++].Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(WebUtility.HtmlEncode));
+                    return m.Groups[1].Value + lines + m.Groups[3].Value;
+                });
+                File.WriteAllText(page, html);
+            }
         }
     }
 }
