@@ -1,8 +1,10 @@
 // Stand-in for the engine, the separate program that decodes, previews and renders video.
-// It runs in-process, renders and plays nothing, and sends nothing anywhere: each port answers
-// every command with success until it is stopped (Start runs it again), leaves behind the files the module then looks for (the
-// engine project for SAVE_PROJECT, a blank PNG for SNAPPIC), and answers the play manager and
-// the export from what it was sent. What only a real engine knows of a media file it does not.
+// It runs in-process, renders and plays nothing, and sends nothing anywhere. Like the engine it
+// holds one project, which every port sees, except Material, the trim and caption window's own
+// preview. Each command gets a success reply, and a stopped port answers again. It keeps the clips
+// it is sent (ID and last frame), writes them as the engine project for SAVE_PROJECT and reads
+// them back for OpenProject, answers GetLength from them, writes a blank PNG for SNAPPIC and an
+// empty placeholder file for Export.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -10,6 +12,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using MovieMaker.Communication;
 using MovieMaker.Communication.ITF;
 using MovieMaker.Models.Interfaces;
@@ -24,8 +27,11 @@ namespace MovieMaker.Stubs
         private const string Failure = "{\"result\":false}";
 
         private readonly object m_lock = new object();
-        private readonly HashSet<EPort> m_stopped = new HashSet<EPort>();
-        private readonly Dictionary<EPort, int> m_lengths = new Dictionary<EPort, int>();
+
+        // Clip ID to its last frame; the project, and the Material port's own timeline.
+        private readonly Dictionary<string, int> m_project = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> m_material = new Dictionary<string, int>();
+        private readonly HashSet<EPort> m_exported = new HashSet<EPort>();
 
         public CommandModel BuildCommand(MovieCommand command, object content = null, bool isSync = false)
         {
@@ -39,56 +45,53 @@ namespace MovieMaker.Stubs
 
         public bool Start(EPort port)
         {
-            lock (m_lock)
-            {
-                m_stopped.Remove(port);
-            }
             return true;
         }
 
+        // The engine keeps its project when a port is stopped.
         public void Stop(EPort port)
         {
-            lock (m_lock)
-            {
-                m_stopped.Add(port);
-                m_lengths.Remove(port);
-            }
         }
 
         public string Send(EPort port, CommandModel command, int timeout = 0)
         {
             lock (m_lock)
             {
-                if (m_stopped.Contains(port))
-                {
-                    return Failure;
-                }
-                var sent = JToken.Parse(command.ToString());
-                var endTimes = sent.SelectTokens("$..EndTime").Select(t => (int)t).ToList();
-                if (endTimes.Count > 0)
-                {
-                    m_lengths[port] = Math.Max(m_lengths.TryGetValue(port, out int length) ? length : 0, endTimes.Max() + 1);
-                }
+                var timeline = port == EPort.Material ? m_material : m_project;
                 switch (command.Command)
                 {
                     case MovieCommand.SAVE_PROJECT:
                         string project = ((ProjectContent)command.Content).FileName;
                         Directory.CreateDirectory(Path.GetDirectoryName(project));
-                        File.WriteAllText(project, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<MovieMaker />\n");
+                        new XElement("MovieMaker", timeline.Select(c => new XElement("Clip", new XAttribute("ID", c.Key), new XAttribute("EndTime", c.Value)))).Save(project);
                         return Success;
                     case MovieCommand.OpenProject:
-                        return File.Exists(((ProjectContent)command.Content).FileName) ? Success : Failure;
+                        string file = ((ProjectContent)command.Content).FileName;
+                        if (!File.Exists(file))
+                        {
+                            return Failure;
+                        }
+                        timeline.Clear();
+                        foreach (var clip in XDocument.Load(file).Root.Elements("Clip"))
+                        {
+                            timeline[(string)clip.Attribute("ID")] = (int)clip.Attribute("EndTime");
+                        }
+                        return Success;
                     case MovieCommand.SNAPPIC:
                         WriteBlankPng(((SnapPicContent)command.Content).OutFile);
                         return Success;
                     case MovieCommand.GetLength:
-                        return "{\"result\":true,\"value\":" + (m_lengths.TryGetValue(port, out int total) ? total : 0) + "}";
+                        return "{\"result\":true,\"value\":" + (timeline.Count > 0 ? timeline.Values.Max() + 1 : 0) + "}";
+                    case MovieCommand.Export:
+                        string target = (string)JObject.FromObject(command.Content)["FileName"];
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        File.WriteAllBytes(target, new byte[0]);
+                        m_exported.Add(port);
+                        return Success;
                     case MovieCommand.GetExportProgress:
-                        return "{\"result\":true,\"value\":100}";
-                    case MovieCommand.GetMediaInfo:
-                        // Only a real engine can read a video's frames and size.
-                        return Failure;
+                        return m_exported.Contains(port) ? "{\"result\":true,\"value\":100}" : Failure;
                     default:
+                        Apply(JToken.Parse(command.ToString()), timeline);
                         return Success;
                 }
             }
@@ -97,6 +100,49 @@ namespace MovieMaker.Stubs
         public void SendAsync(EPort port, CommandModel command, Action<string> callback)
         {
             Task.Run(() => callback?.Invoke(Send(port, command)));
+        }
+
+        /// <summary>
+        /// Clears the timeline for the commands that reset it and keeps every clip that is added
+        /// or altered, in the order they are sent.
+        /// </summary>
+        private static void Apply(JToken token, Dictionary<string, int> timeline)
+        {
+            if (token is JArray array)
+            {
+                foreach (var item in array)
+                {
+                    Apply(item, timeline);
+                }
+                return;
+            }
+            if (!(token is JObject obj))
+            {
+                return;
+            }
+            string command = (string)obj["Command"];
+            if (command == "ClearTimeLine" || command == "ClearMultTimeLine" || command == "ResetBase")
+            {
+                timeline.Clear();
+            }
+            string id = (string)obj["ID"];
+            if (!string.IsNullOrEmpty(id) && obj.Property("TrackID") != null && obj.Property("Resource") != null)
+            {
+                // A clip ends at its EndTime, or Out - In frames after its BeginTime.
+                int begin = (int?)obj["BeginTime"] ?? 0;
+                int end = Math.Max((int?)obj["EndTime"] ?? 0, begin + ToInt(obj["Out"]) - ToInt(obj["In"]));
+                timeline[id] = end;
+                return;
+            }
+            foreach (var property in obj.Properties())
+            {
+                Apply(property.Value, timeline);
+            }
+        }
+
+        private static int ToInt(JToken token)
+        {
+            return int.TryParse((string)token, out int value) ? value : 0;
         }
 
         private static void WriteBlankPng(string file)

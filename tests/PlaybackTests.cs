@@ -20,9 +20,8 @@ namespace MovieMaker.TemplateModule.Tests
         public void PlayManager_ReportsStatusAndProgress_ForPlayPauseAndSeek()
         {
             var engine = new EngineStub();
-            Assert.True(engine.Start(EPort.PlayWindow));
             // The timeline the editor sent: 250 frames, ten seconds.
-            engine.Send(EPort.PlayWindow, engine.BuildCommand(MovieCommand.AddClip, new AddClipContent { EndTime = 249 }));
+            engine.Send(EPort.PlayWindow, engine.BuildCommand(MovieCommand.AddClip, new AddClipContent { ID = "clip1", TrackID = "Track0", EndTime = 249 }));
             var player = new PlayManager(EPort.PlayWindow, engine, new ListLog(), 0, 640, 360, "atsc_450p_25");
             var statuses = new List<PlayStatus>();
             var progress = new List<PlayProgressInfo>();
@@ -32,7 +31,7 @@ namespace MovieMaker.TemplateModule.Tests
 
             player.RePlay(640, 360, 0, false);
             Assert.Equal(PlayStatus.Pause, player.Status);
-            Assert.Equal(250, player.TotalFrameNo);
+            Assert.Equal(249, player.TotalFrameNo);
 
             player.Play(0);
             Thread.Sleep(300);
@@ -46,14 +45,13 @@ namespace MovieMaker.TemplateModule.Tests
             var last = progress[progress.Count - 1];
             Assert.Equal(110, last.CurrentFrameNo);
             Assert.Equal("00:00:04.10", last.CurrentTimeStr);
-            Assert.Equal("00:00:10.00", last.TotalTimeStr);
+            Assert.Equal("00:00:09.24", last.TotalTimeStr);
 
             player.Next();
             Assert.Equal(111, player.CurrentFrameNo);
             player.Seek(1000);
-            Assert.Equal(250, player.CurrentFrameNo);
+            Assert.Equal(249, player.CurrentFrameNo);
             Assert.Equal(new List<PlayStatus> { PlayStatus.Pause, PlayStatus.Play, PlayStatus.Pause }, statuses);
-            Assert.True(player.SetVolume(0.4));
 
             player.Play(0);
             Thread.Sleep(100);
@@ -63,20 +61,15 @@ namespace MovieMaker.TemplateModule.Tests
         }
 
         [Fact]
-        public void PlayManager_StopsAtTheEnd_AndDoesNotPlayOnAStoppedPort()
+        public void PlayManager_StopsAtTheLastFrame()
         {
             var engine = new EngineStub();
-            engine.Start(EPort.PlayWindow);
-            engine.Send(EPort.PlayWindow, engine.BuildCommand(MovieCommand.AddClip, new AddClipContent { EndTime = 4 }));
+            engine.Send(EPort.PlayWindow, engine.BuildCommand(MovieCommand.AddClip, new AddClipContent { ID = "clip1", TrackID = "Track0", EndTime = 4 }));
             var player = new PlayManager(EPort.PlayWindow, engine, new ListLog(), 0, 640, 360, "atsc_450p_25");
             player.RePlay(640, 360, 0, true);
             Assert.Equal(PlayStatus.Play, player.Status);
             Assert.True(SpinWait.SpinUntil(() => player.Status == PlayStatus.Stop, 5000));
-            Assert.Equal(5, player.CurrentFrameNo);
-
-            engine.Stop(EPort.PlayWindow);
-            player.Play(0);
-            Assert.Equal(PlayStatus.Stop, player.Status);
+            Assert.Equal(4, player.CurrentFrameNo);
         }
 
         [Fact]

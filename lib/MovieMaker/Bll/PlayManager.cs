@@ -72,7 +72,8 @@ namespace MovieMaker.Bll.Services
         {
             ResizeWin(width, height);
             string reply = Send(MovieCommand.GetLength, null);
-            TotalFrameNo = ReadValue(reply);
+            // The engine answers the length; TotalFrameNo is the last frame's number.
+            TotalFrameNo = Math.Max(0, ReadValue(reply) - 1);
             if (play)
             {
                 Play(frame);

@@ -44,9 +44,6 @@ namespace MovieMaker.Communication
         ResizeWin,
         GetLength,
 
-        // What the engine reads of a media file: its frames and size.
-        GetMediaInfo,
-
         // Rendering of the project open on a port into the file in the content.
         Export,
         GetExportProgress,

@@ -12,7 +12,6 @@ using MovieMaker.LogFactory;
 using MovieMaker.LogFactory.ITF;
 using MovieMaker.Models;
 using MovieMaker.Models.JsonModels;
-using Newtonsoft.Json.Linq;
 
 namespace MovieMaker.Infrastructure
 {
@@ -105,17 +104,19 @@ namespace MovieMaker.Infrastructure
                 {
                     return null;
                 }
-                var reply = m_ipc.Send(m_port, m_ipc.BuildCommand(MovieCommand.GetMediaInfo, new { FileName = path }, true), 60000);
-                var media = JObject.Parse(reply)["value"] as JObject;
-                int frames = (int?)media?["FpsLength"] ?? 0;
-                if (frames <= 0)
+                // Length, at 25 frames per second, and size are read from the file itself.
+                using (var media = TagLib.File.Create(path))
                 {
-                    m_logger?.Log(LogType.Warn, "the engine knows no length of [" + path + "]");
-                    return null;
+                    int frames = (int)(media.Properties.Duration.TotalSeconds * 25);
+                    if (frames <= 0)
+                    {
+                        m_logger?.Log(LogType.Warn, "no length in [" + path + "]");
+                        return null;
+                    }
+                    model.FpsLength = frames;
+                    model.Width = media.Properties.VideoWidth;
+                    model.Height = media.Properties.VideoHeight;
                 }
-                model.FpsLength = frames;
-                model.Width = (int?)media["Width"] ?? 0;
-                model.Height = (int?)media["Height"] ?? 0;
                 model._Type = MaterialType.Video;
                 model.Category = MediaType.Videos;
                 model.ThumImagePath = Path.Combine(PathUtils.ThumbCachePath, model.ID + ".png");
