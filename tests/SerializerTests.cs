@@ -41,14 +41,12 @@ namespace MovieMaker.TemplateModule.Tests
             Assert.Equal("x.html", copy._OperationLogs.Single()._filters.Single().Property["resource"].ToString());
         }
 
-        [Theory]
-        [InlineData(SerializerProviderType.DataContract)]
-        [InlineData(SerializerProviderType.Newtonsoft)]
-        public void Project_RoundTripsWithItsSubclasses(SerializerProviderType type)
+        [Fact]
+        public void Project_RoundTripsWithItsSubclasses()
         {
             using (var files = new TestFiles())
             {
-                var serializer = SerializerFactory.GetSerilizer(type, new ListLog());
+                var serializer = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, new ListLog());
                 string path = Path.Combine(files.Folder, "p.mmm");
 
                 Assert.True(serializer.Serialize(Project(), path));

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MovieMaker.Bll.Services;
+using MovieMaker.Common.Factory;
+using MovieMaker.Common.Model;
 using MovieMaker.Common.Utls;
 using MovieMaker.Models;
 using MovieMaker.Models.JsonModels;
@@ -52,9 +54,11 @@ namespace MovieMaker.TemplateModule.Tests
             var project = new ProjectManagementModel
             {
                 CppProjectSavePath = files.Write("project.xml", "<MovieMaker />"),
-                CsharpProjectSavePath = files.Write("Holiday.mmm", "csharp")
+                CsharpProjectSavePath = Path.Combine(files.Folder, "Holiday.mmm")
             };
             project._OperationLogs.Add(log);
+            // Written as SaveProjectCore writes it.
+            SerializerFactory.GetSerilizer(SerializerProviderType.DataContract, null).Serialize(project, project.CsharpProjectSavePath);
             return project;
         }
 
@@ -81,7 +85,9 @@ namespace MovieMaker.TemplateModule.Tests
 
                 Assert.Equal("tpl_job20", model.Name);
                 Assert.Equal("Travel", model.TpCatelog);
-                Assert.True(File.Exists(model.ProjectFile));
+                // DoNextCmd reads the template's project with the Newtonsoft provider.
+                var copy = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(model.ProjectFile);
+                Assert.Equal(new[] { "c1", "c2" }, copy._OperationLogs.Single()._videos.Select(v => v.ID));
                 Assert.True(File.Exists(model.CppProjectFile));
                 Assert.True(File.Exists(model.BgMusic));
                 var clips = model.Stages.Single().Clips;

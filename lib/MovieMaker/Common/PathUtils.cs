@@ -44,7 +44,18 @@ namespace MovieMaker.Common.Utls
 
         public static string RecentProjectsCachePath => CacheFolder("RecentProjects");
 
-        public static string TplMaterialCachPath => CacheFolder("TplMaterial");
+        /// <summary>
+        /// The templates' placeholder media, beside the program, where ReplaceMaterialModel reads them.
+        /// </summary>
+        public static string TplMaterialCachPath
+        {
+            get
+            {
+                string folder = Path.Combine(ConfigAppPath, "TplMaterial");
+                Directory.CreateDirectory(folder);
+                return folder;
+            }
+        }
 
         private static string CacheFolder(string name)
         {

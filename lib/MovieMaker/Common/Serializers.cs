@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Xml.Serialization;
 using MovieMaker.Common.Base;
@@ -17,7 +16,7 @@ namespace MovieMaker.Common.Model
         Xml,
         /// <summary>Json.NET: template projects.</summary>
         Newtonsoft,
-        /// <summary>DataContractSerializer: projects and their records.</summary>
+        /// <summary>Json.NET too, which honours [DataContract] and [DataMember]: projects and their records.</summary>
         DataContract
     }
 }
@@ -49,9 +48,9 @@ namespace MovieMaker.Common.Factory
                 case SerializerProviderType.Xml:
                     return new FileSerializer(logger, (obj, stream) => new XmlSerializer(obj.GetType()).Serialize(stream, obj),
                         (t, stream) => new XmlSerializer(t).Deserialize(stream));
+                // A project becomes a template's project, which is read with the Newtonsoft
+                // provider, so both write and read the same JSON.
                 case SerializerProviderType.DataContract:
-                    return new FileSerializer(logger, (obj, stream) => new DataContractSerializer(obj.GetType()).WriteObject(stream, obj),
-                        (t, stream) => new DataContractSerializer(t).ReadObject(stream));
                 case SerializerProviderType.Newtonsoft:
                     var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented };
                     return new FileSerializer(logger, (obj, stream) =>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using MovieMaker.Models.Model.ResourceUpdateModels;
@@ -81,7 +82,9 @@ namespace MovieMaker.Models.Model.Templates
         public ClientCategoryFile ElementModel { get; set; }
 
         /// <summary>
-        /// Reloads the stages from the template's XML descriptor.
+        /// Reloads the stages from the template's XML descriptor. Each clip's placeholder, or the
+        /// template's where the clip names none, is made absolute in the template's folder; Html
+        /// stays as written.
         /// </summary>
         public void RefreshStage()
         {
@@ -92,6 +95,12 @@ namespace MovieMaker.Models.Model.Templates
             using (var stream = File.OpenRead(BinFile))
             {
                 var entity = (TemplateXmlEntity)new XmlSerializer(typeof(TemplateXmlEntity)).Deserialize(stream);
+                string dir = Path.GetDirectoryName(Path.GetFullPath(BinFile));
+                foreach (var clip in entity.Stages.SelectMany(stage => stage.Clips))
+                {
+                    string nullFile = clip.NullFile ?? entity.NullFile;
+                    clip.NullFile = string.IsNullOrEmpty(nullFile) ? nullFile : Path.Combine(dir, nullFile);
+                }
                 Stages = entity.Stages;
             }
         }
