@@ -16,8 +16,8 @@ using MovieMaker.Models.JsonModels;
 namespace MovieMaker.Infrastructure
 {
     /// <summary>
-    /// File dialogs and media import. Images are read here; what only the engine knows of a video
-    /// (its frames and size) is asked of it.
+    /// File dialogs and media import. Pictures and videos are read here (videos with TagLibSharp);
+    /// a video's frame pictures are asked of the engine.
     /// </summary>
     public class FileOpration : IFileOpration
     {
