@@ -97,15 +97,10 @@ namespace MovieMaker.Bll.Services
         {
             try
             {
-                TemplateXmlEntity entity;
-                using (var stream = File.OpenRead(xmlFile))
-                {
-                    entity = (TemplateXmlEntity)new XmlSerializer(typeof(TemplateXmlEntity)).Deserialize(stream);
-                }
+                var entity = TemplateXmlEntity.Load(xmlFile);
                 string dir = Path.GetDirectoryName(Path.GetFullPath(xmlFile));
                 foreach (var clip in entity.Stages.SelectMany(s => s.Clips))
                 {
-                    clip.NullFile = Absolute(dir, clip.NullFile ?? entity.NullFile);
                     clip.Html = Absolute(dir, clip.Html);
                 }
                 string preview = Path.Combine(dir, "preview.html");

@@ -92,17 +92,7 @@ namespace MovieMaker.Models.Model.Templates
             {
                 return;
             }
-            using (var stream = File.OpenRead(BinFile))
-            {
-                var entity = (TemplateXmlEntity)new XmlSerializer(typeof(TemplateXmlEntity)).Deserialize(stream);
-                string dir = Path.GetDirectoryName(Path.GetFullPath(BinFile));
-                foreach (var clip in entity.Stages.SelectMany(stage => stage.Clips))
-                {
-                    string nullFile = clip.NullFile ?? entity.NullFile;
-                    clip.NullFile = string.IsNullOrEmpty(nullFile) ? nullFile : Path.Combine(dir, nullFile);
-                }
-                Stages = entity.Stages;
-            }
+            Stages = TemplateXmlEntity.Load(BinFile).Stages;
         }
 
         private void Notify([CallerMemberName] string name = null)
@@ -224,5 +214,25 @@ namespace MovieMaker.Models.Model.Templates
         public string NullFile { get; set; }
 
         public List<StageModel> Stages { get; set; } = new List<StageModel>();
+
+        /// <summary>
+        /// Reads a descriptor. Each clip's placeholder, or the template's where the clip names
+        /// none, is made absolute in the descriptor's folder.
+        /// </summary>
+        public static TemplateXmlEntity Load(string xmlFile)
+        {
+            TemplateXmlEntity entity;
+            using (var stream = File.OpenRead(xmlFile))
+            {
+                entity = (TemplateXmlEntity)new XmlSerializer(typeof(TemplateXmlEntity)).Deserialize(stream);
+            }
+            string dir = Path.GetDirectoryName(Path.GetFullPath(xmlFile));
+            foreach (var clip in entity.Stages.SelectMany(stage => stage.Clips))
+            {
+                string nullFile = clip.NullFile ?? entity.NullFile;
+                clip.NullFile = string.IsNullOrEmpty(nullFile) ? nullFile : Path.Combine(dir, nullFile);
+            }
+            return entity;
+        }
     }
 }
