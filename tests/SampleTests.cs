@@ -4,6 +4,7 @@ using MovieMaker.Bll.Services;
 using MovieMaker.Common.Factory;
 using MovieMaker.Common.Model;
 using MovieMaker.Common.Utls;
+using MovieMaker.Models;
 using MovieMaker.Models.JsonModels;
 using MovieMaker.Models.Model.ProjectManagementModel;
 using Xunit;
@@ -11,10 +12,36 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 8: the photo-album sample that ships with the program, as DoNextAdpter takes it.
+    /// The samples that ship with the program: Holiday's caption, as DoNextCmd and the caption
+    /// window take it, and the photo album (job 8), as DoNextAdpter takes it.
     /// </summary>
     public class SampleTests
     {
+        [Fact]
+        public void HolidaySample_FirstSlotHasItsCaptionPage_AndATextFilterOfThePagesName()
+        {
+            var holiday = new TemplateRepository(new ListLog()).GetAllTpls().Single(t => t.Name == "Holiday");
+            var clips = holiday.Stages.SelectMany(s => s.Clips).ToList();
+            Assert.True(clips[0].CanEditText);
+            Assert.True(string.IsNullOrEmpty(clips[1].Html));
+
+            // ReplaceClip refuses the slot unless the page and both its copies are there.
+            string page = clips[0].Html;
+            string name = Path.GetFileNameWithoutExtension(page);
+            foreach (string file in new[] { page, page.Replace(name, name + "_customize"), page.Replace(name, name + "_fullscreen") })
+            {
+                Assert.True(File.Exists(file), file);
+            }
+
+            // The caption window and the export read the page under the text filter's ID.
+            var log = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(holiday.ProjectFile)._OperationLogs.Single();
+            var filter = log._videos[0].EffectIds.Single(f => f.RawModel._Type == MaterialType.Text);
+            Assert.Equal(name, filter.ID);
+            Assert.True(filter.Property.ContainsKey("resource"));
+            Assert.Equal(name, log._filters.Single().ID);
+            Assert.Empty(log._videos[1].EffectIds);
+        }
+
         [Fact]
         public void AlbumSample_HasOneSlotPerSubClip_WithPlaceholdersThatResolve()
         {

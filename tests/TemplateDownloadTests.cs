@@ -20,7 +20,8 @@ namespace MovieMaker.TemplateModule.Tests
     {
         private const string Catalog =
             "<Catalog><ClientCategoryFile><Title>Birthday</Title><Catelog>Festival</Catelog>" +
-            "<DownloadUrl>templates/Birthday.zip</DownloadUrl><RelativePath>Birthday_{0}</RelativePath>" +
+            "<DownloadUrl>templates/Birthday.zip</DownloadUrl><PreviewUrl>templates/Birthday/Birthday.png</PreviewUrl>" +
+            "<RelativePath>Birthday_{0}</RelativePath>" +
             "<MinVersion>99.0</MinVersion></ClientCategoryFile></Catalog>";
 
         [Fact]
@@ -44,6 +45,7 @@ namespace MovieMaker.TemplateModule.Tests
                 Assert.False(model.Enable);
                 Assert.Equal("Festival", model.TpCatelog);
                 Assert.Equal("http://127.0.0.1:8088/templates/Birthday.zip", model.ElementModel.DownloadUrl);
+                Assert.Equal("http://127.0.0.1:8088/templates/Birthday/Birthday.png", model.URL);
 
                 int port;
                 var probe = new TcpListener(IPAddress.Loopback, 0);

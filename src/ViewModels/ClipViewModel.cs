@@ -798,6 +798,8 @@ namespace MovieMaker.TemplateModule.ViewModels
                 Title = files.DisplayName,
                 Type = (TpContentInfo as AddClipContent).Type,
                 TrackID = TpContentInfo.TrackID,
+                BeginTime = (TpContentInfo as AddClipContent).BeginTime,
+                EndTime = (TpContentInfo as AddClipContent).EndTime,
                 RawModel = files,
                 IndexOld = Index
             };

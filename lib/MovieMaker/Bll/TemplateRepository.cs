@@ -126,7 +126,7 @@ namespace MovieMaker.Bll.Services
 
         /// <summary>
         /// The catalog's templates: the ones already unpacked are loaded, the others wait for a
-        /// download. A relative download URL is taken from the TemplateServer setting.
+        /// download. Relative download and preview URLs are taken from the TemplateServer setting.
         /// </summary>
         private IEnumerable<TemplateModel> ReadCatalog()
         {
@@ -152,10 +152,8 @@ namespace MovieMaker.Bll.Services
             Version appVersion = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
             foreach (var entry in entries)
             {
-                if (!Uri.IsWellFormedUriString(entry.DownloadUrl, UriKind.Absolute) && !string.IsNullOrEmpty(server))
-                {
-                    entry.DownloadUrl = new Uri(new Uri(server), entry.DownloadUrl).ToString();
-                }
+                entry.DownloadUrl = FromServer(server, entry.DownloadUrl);
+                entry.PreviewUrl = FromServer(server, entry.PreviewUrl);
                 if (string.IsNullOrEmpty(entry.ElemStorePath))
                 {
                     entry.ElemStorePath = Path.Combine(PathUtils.TempFilesCachPath, entry.RelativePath + ".zip");
@@ -177,6 +175,18 @@ namespace MovieMaker.Bll.Services
                 }
                 yield return model;
             }
+        }
+
+        /// <summary>
+        /// Takes a relative catalog URL from the template server's address.
+        /// </summary>
+        private static string FromServer(string server, string url)
+        {
+            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(server) || Uri.IsWellFormedUriString(url, UriKind.Absolute))
+            {
+                return url;
+            }
+            return new Uri(new Uri(server), url).ToString();
         }
 
         private static string FindXml(string dir)
