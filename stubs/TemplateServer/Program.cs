@@ -57,7 +57,9 @@ namespace MovieMaker.Stubs.TemplateServer
                 response.Close();
                 return;
             }
-            response.ContentType = Path.GetExtension(path) == ".html" ? "text/html; charset=utf-8" : "application/octet-stream";
+            // The preview window shows pages and pictures, and downloads the rest.
+            string extension = Path.GetExtension(path);
+            response.ContentType = extension == ".html" ? "text/html; charset=utf-8" : extension == ".png" ? "image/png" : "application/octet-stream";
             response.ContentLength64 = body.Length;
             response.OutputStream.Write(body, 0, body.Length);
             response.Close();
