@@ -5,6 +5,7 @@ using MovieMaker.Bll.Services;
 using MovieMaker.Common.Factory;
 using MovieMaker.Common.Model;
 using MovieMaker.Common.Utls;
+using MovieMaker.Infrastructure;
 using MovieMaker.Models;
 using MovieMaker.Models.JsonModels;
 using MovieMaker.Models.Model.ProjectManagementModel;
@@ -98,6 +99,56 @@ namespace MovieMaker.TemplateModule.Tests
                 Assert.False(clips[1].CanReplace);
                 Assert.Equal(Path.Combine(templates, "Travel", "tpl_job20", "b.png"), clips[1].NullFile);
                 Assert.True(File.Exists(clips[1].Html));
+            }
+        }
+
+        [Fact]
+        public void GenerateTemplate_CopiesAPageThatTwoClipsShare()
+        {
+            using (var files = new TestFiles())
+            {
+                var project = Project(files);
+                var videos = project._OperationLogs.Single()._videos;
+                videos.Add(new AddClipContent { ID = "c3", In = "0", Out = "125", Index = 2, RawModel = videos[1].RawModel, EffectIds = videos[1].EffectIds });
+
+                Assert.True(new VideoTemplateService(new ListLog()).GenerateTemplate("tpl_shared", project));
+            }
+        }
+
+        [Fact]
+        public void GenerateTemplate_ForAnAlbum_CopiesAPageThatTwoSlotsShare()
+        {
+            using (var files = new TestFiles())
+            {
+                string page = files.Write("effects/page.html", "<div class=\"caption\">Hi</div>");
+                files.Write("effects/page_customize.html", "<div class=\"caption\">Hi</div>");
+                var album = new AddMultClipContent();
+                for (int i = 1; i <= 2; i++)
+                {
+                    album.SubClips.Add(new AddMultClipContent.SubClip
+                    {
+                        ID = "s" + i, In = "0", Out = "125", Index = i - 1,
+                        RawModel = new MaterialModel { ThumImagePath = files.Png("thumb" + i + ".png"), PreviewPath = files.Png("p" + i + ".png") },
+                        EffectIds = new List<AddFilterContent>
+                        {
+                            new AddFilterContent
+                            {
+                                ID = "t" + i,
+                                RawModel = new MaterialModel { _Type = MaterialType.Template, TextType = "Title" },
+                                Property = new Dictionary<object, object> { { "resource", page } }
+                            }
+                        }
+                    });
+                }
+                var log = new OperationLog();
+                log._videos.Add(album);
+                var manager = new StoredProject { Loger = new ListLog(), CurrentProject = new ProjectManagementModel() };
+                manager.CurrentProject._OperationLogs.Add(log);
+                var service = new PhotoalbumVideoTplService(new ListLog(), new UserOperateData(new ListLog()));
+
+                Assert.True(service.GenerateTemplate("tpl_album", manager, EPort.PlayWindow));
+                Assert.True(File.Exists(Path.Combine(service.SavePath, "3dphotoalbum.mmm")));
+                Assert.True(File.Exists(Path.Combine(service.SavePath, "page_customize.html")));
             }
         }
 

@@ -109,10 +109,10 @@ namespace MovieMaker.TemplateModule.Storage
             }
             finally
             {
-                // GetCsharpProject may hand back the given path itself; only a different path is
-                // treated as extracted into a temporary directory, and that whole directory is
-                // deleted.
-                if (csFile != projectPath)
+                // GetCsharpProject may hand back the given path itself, or nothing when it threw;
+                // only another path is treated as extracted into a temporary directory, and that
+                // whole directory is deleted.
+                if (!string.IsNullOrEmpty(csFile) && csFile != projectPath)
                 {
                     string directory = Path.GetDirectoryName(csFile);
                     try

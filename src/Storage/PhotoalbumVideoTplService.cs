@@ -51,13 +51,6 @@ namespace MovieMaker.TemplateModule.Storage
                 return false;
             }
 
-            if (projectManager.CurrentProject != null)
-            {
-                // The type is set before the checks below, so the project is marked as a template
-                // even when the export later returns false.
-                projectManager.CurrentProject.Type = "Movie Template";
-            }
-
             try
             {
                 string isTpl = ConfigurationManager.AppSettings.Get("IsTpl");
@@ -106,7 +99,12 @@ namespace MovieMaker.TemplateModule.Storage
                 // The empty file exists before saving because SaveProjectAs needs an existing
                 // file; the result of SaveProject is not checked.
                 File.Create(saveFile).Close();
+                // The saved copy is marked as a template; the user's project gets its type back
+                // once it is written.
+                string type = projectManager.CurrentProject.Type;
+                projectManager.CurrentProject.Type = "Movie Template";
                 projectManager.SaveProject(saveFile, in_ePort);
+                projectManager.CurrentProject.Type = type;
                 m_userOperateData.GeneralOperate("SaveProject", $"SaveProject:{saveFile}", false);
 
                 //生成Xml的实体
@@ -205,11 +203,11 @@ namespace MovieMaker.TemplateModule.Storage
             multVideo.SubClips.ForEach(_ =>
             {
                 // In and Out are frame numbers at 25 frames per second; e.g. In "0" and Out "1875"
-                // give 75 seconds, written as "01:15". Minutes wrap at an hour, and a non-numeric
-                // value throws and aborts the export.
+                // give 75 seconds, written as "01:15". An hour or more counts on in minutes, and a
+                // non-numeric value throws and aborts the export.
                 int seconds = (int.Parse(_.Out) - int.Parse(_.In)) / 25;
                 TimeSpan time = new TimeSpan(0, 0, seconds);
-                int mins = time.Minutes, secds = time.Seconds;
+                int mins = (int)time.TotalMinutes, secds = time.Seconds;
                 string mmss = $"{mins:00}:{secds:00}";
 
                 ClipNode clip = new ClipNode()
@@ -247,17 +245,16 @@ namespace MovieMaker.TemplateModule.Storage
                             string resourceFile = t.Property["resource"].ToString();
                             var fileName = Path.GetFileName(resourceFile);
                             string currentPathFile = Path.Combine(saveDir, fileName);
-                            // Without the overwrite flag, two clips using the same resource file
-                            // make the second copy throw and abort the export.
-                            File.Copy(resourceFile, currentPathFile);
+                            // Overwritten, as two clips may use the same resource file.
+                            File.Copy(resourceFile, currentPathFile, true);
 
                             var bakFile = Path.GetFileNameWithoutExtension(resourceFile);
                             // The companion file is the resource name with "_customize" appended
                             // before the extension, e.g. "a.html" gives "a_customize.html"; it
                             // must exist.
-                            var cusResourceFile = resourceFile.Replace(bakFile, bakFile + "_customize");
+                            var cusResourceFile = Path.Combine(Path.GetDirectoryName(resourceFile), bakFile + "_customize" + Path.GetExtension(resourceFile));
                             var currentcusResourceFile = Path.Combine(saveDir, Path.GetFileName(cusResourceFile));
-                            File.Copy(cusResourceFile, currentcusResourceFile);
+                            File.Copy(cusResourceFile, currentcusResourceFile, true);
 
                             // With several template effects on one clip, the last one's file is
                             // kept as Html.
@@ -300,7 +297,7 @@ namespace MovieMaker.TemplateModule.Storage
             finally
             {
                 // Close only releases this process handle; the Explorer window stays open.
-                if (ps != null && !ps.HasExited)
+                if (ps != null)
                 {
                     ps.Close();
                 }

@@ -236,7 +236,10 @@ namespace MovieMaker.TemplateModule.Storage
                     {
                         ReplaceSystemResourceFile(clip);
 
-                        ReplaceEffectResourceFilters(clip.EffectIds);
+                        if (clip.EffectIds != null)
+                        {
+                            ReplaceEffectResourceFilters(clip.EffectIds);
+                        }
                     }
                 }
             }
@@ -254,6 +257,11 @@ namespace MovieMaker.TemplateModule.Storage
 
                 var property = filterContent.Property.ToDictionary(x=>x.Key.ToString(),x=>x.Value.ToString());
                 ReplaceEffectFilter(property, filterContent.RawModel.ID);
+                // The repaired paths go back into the filter itself.
+                foreach (var item in property)
+                {
+                    filterContent.Property[item.Key] = item.Value;
+                }
             }
         }
 
@@ -988,6 +996,11 @@ namespace MovieMaker.TemplateModule.Storage
                         }
 
                         AddClipContent newClip = ConvertToClip(filterContent);
+                        // A filter that gives no clip stays where it is.
+                        if (newClip == null)
+                        {
+                            continue;
+                        }
                         //添加到轨道
                         track.Segments.Add(newClip);
                         //删除此filter
@@ -1100,8 +1113,8 @@ namespace MovieMaker.TemplateModule.Storage
                 return clipContent;
             }
 
-            // Null is returned when the filter has no "resource" property, and that null is added
-            // to the track as is.
+            // Null is returned when the filter has no "resource" property; the caller then keeps
+            // the filter.
             return null;
         }
 
@@ -1815,6 +1828,19 @@ namespace MovieMaker.TemplateModule.Storage
                                     Loger.Log(LogType.Fatal, "copy " + fullscreenWebSourceFile + " to " + tempFullScreenWebDesFile + " fail.", ex);
                                 }
                             }
+                            // The text's svg image goes into the archive too; opening moves it back.
+                            if (File.Exists(svgFile))
+                            {
+                                tempSVGFile = Path.Combine(tempSaveDir, Path.GetFileName(svgFile));
+                                try
+                                {
+                                    File.Copy(svgFile, tempSVGFile, true);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Loger.Log(LogType.Fatal, "copy " + svgFile + " to " + tempSVGFile + " fail.", ex);
+                                }
+                            }
                         }
                     }
 
@@ -1857,6 +1883,19 @@ namespace MovieMaker.TemplateModule.Storage
                                     Loger.Log(LogType.Fatal, "copy " + fullscreenWebSourceFile + " to " + tempFullScreenWebDesFile + " fail.", ex);
                                 }
                             }
+                            // The text's svg image goes into the archive too; opening moves it back.
+                            if (File.Exists(svgFile))
+                            {
+                                tempSVGFile = Path.Combine(tempSaveDir, Path.GetFileName(svgFile));
+                                try
+                                {
+                                    File.Copy(svgFile, tempSVGFile, true);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Loger.Log(LogType.Fatal, "copy " + svgFile + " to " + tempSVGFile + " fail.", ex);
+                                }
+                            }
                         }
                     }
                 }
@@ -1885,8 +1924,8 @@ namespace MovieMaker.TemplateModule.Storage
             return result;
         }
         /// <summary>
-        /// Copies with overwrite, then deletes the source. A missing source is ignored. Both steps
-        /// only log their failures and never throw.
+        /// Copies with overwrite, then deletes the source. A missing source is ignored, and a
+        /// failed copy keeps the source. Both steps only log their failures and never throw.
         /// </summary>
         private void MoveFile(string sourceFile,string desFile)
         {
@@ -1899,6 +1938,7 @@ namespace MovieMaker.TemplateModule.Storage
                 catch (Exception ex)
                 {
                     Loger?.Log(LogType.Fatal, "copy " + sourceFile + " to " + desFile + " fail.", ex);
+                    return;
                 }
                 try
                 {
@@ -2042,7 +2082,7 @@ namespace MovieMaker.TemplateModule.Storage
                     Loger?.Log(LogType.Info, "SaveProject fail the project is null");
                     return false;
                 }
-                SaveProjectCore(oldSavePath, projectModel, in_ePort, true);
+                SaveProjectCore(oldSavePath, projectModel, in_ePort, isAutoSave);
                 AutoSaved = true;
                 result = true;
             }

@@ -50,7 +50,7 @@ namespace MovieMaker.TemplateModule.Storage
             finally
             {
                 // Close only releases the process handle; Explorer keeps running.
-                if (p != null && !p.HasExited)
+                if (p != null)
                     p.Close();
             }
         }
@@ -176,10 +176,10 @@ namespace MovieMaker.TemplateModule.Storage
                 var usedSeconds = (int.Parse(c.Out) - int.Parse(c.In)) / 25;
 
                 TimeSpan ts = new TimeSpan(0,0,usedSeconds);
-                var min = ts.Minutes;
+                var min = (int)ts.TotalMinutes;
                 var sec = ts.Seconds;
-                // Only minutes and seconds are formatted, so a clip of an hour or more loses its
-                // hours, e.g. 3725 s is shown as "02:05".
+                // Only minutes and seconds are formatted, so a clip of an hour or more counts on
+                // in minutes, e.g. 3725 s is shown as "62:05".
                 var timeStr = string.Format("{0:00}:{1:00}", min, sec);
                 ClipNode clip = new ClipNode
                 {
@@ -210,19 +210,15 @@ namespace MovieMaker.TemplateModule.Storage
                             var srcHtml = t.Property["resource"].ToString();
                             string htmlPath = Path.GetFileName(srcHtml);
                             string targetPath = Path.Combine(saveDir, htmlPath);
-                            // Copy without overwrite: if two clips use the same effect page, the
-                            // second copy throws and the whole template fails through the caller's
-                            // catch.
-                            File.Copy(srcHtml, targetPath);
+                            // Overwritten, as two clips may use the same effect page.
+                            File.Copy(srcHtml, targetPath, true);
 
                             var html = Path.GetFileNameWithoutExtension(srcHtml);
                             // The customize page is found by inserting "_customize" after the base
-                            // name, e.g. page.html becomes page_customize.html. Replace acts on
-                            // every occurrence of the base name in the path, not only the file
-                            // name.
-                            var customizeHtml = srcHtml.Replace(html, html + "_customize");
+                            // name, e.g. page.html becomes page_customize.html, in the same folder.
+                            var customizeHtml = Path.Combine(Path.GetDirectoryName(srcHtml), html + "_customize" + Path.GetExtension(srcHtml));
                             var targetCustomizeHtml = Path.Combine(saveDir, Path.GetFileName(customizeHtml));
-                            File.Copy(customizeHtml, targetCustomizeHtml);
+                            File.Copy(customizeHtml, targetCustomizeHtml, true);
 
                             clip.Html = htmlPath;
                         });

@@ -238,14 +238,18 @@ namespace MovieMaker.TemplateModule.TemplateProject
             if (!File.Exists(pModel.XmlFile))
             {
                 ShowMsg("File Not Found.");
-
+                CloseFinalPort();
                 return;
             }
             // Only the first video of the first operation log is used, and it must be a multi-clip
-            // container. Otherwise nothing opens.
+            // container. Otherwise nothing opens, and the port is closed again.
             var operateLog = pModel._OperationLogs.FirstOrDefault();
             var container = operateLog._videos.FirstOrDefault() as AddMultClipContent;
-            if (container == null) return;
+            if (container == null)
+            {
+                CloseFinalPort();
+                return;
+            }
             var tpEditVm = new TemplateEditViewModel();
             tpEditVm.ProjectModel = pModel;
             tpEditVm.AddMultContent = container;
@@ -258,7 +262,11 @@ namespace MovieMaker.TemplateModule.TemplateProject
                     var sub = container.SubClips.FirstOrDefault(a => a.ID == clip.ID);
                     // If any template clip has no matching sub-clip, the whole load stops and the
                     // editor is not opened.
-                    if (sub == null) return;
+                    if (sub == null)
+                    {
+                        CloseFinalPort();
+                        return;
+                    }
                     tpEditVm.ImportVideos.Add(sub);
                     var cvm = new ClipViewModel(
                         new ClipNode()
@@ -301,6 +309,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
             if (!resultProject)
             {
                 ShowMsg("Failed to load project. ");
+                CloseFinalPort();
                 return;
             }
             var win = new TemplateEditWindow(tpEditVm, _ProjectManager)
@@ -327,11 +336,13 @@ namespace MovieMaker.TemplateModule.TemplateProject
             if (tpls == null || tpls.Count == 0)
             {
                 _Logger.Log(LogFactory.LogType.Info, $"not find normal template clip.", null);
+                CloseFinalPort();
                 return;
             }
             if (string.IsNullOrEmpty(model.XmlFile) || !File.Exists(model.XmlFile))
             {
                 _Logger.Log(LogFactory.LogType.Info, $"current open normal template file not exsit.", null);
+                CloseFinalPort();
                 return;
             }
             TplModels.TemplateModel tpModel = null;
@@ -354,6 +365,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
             if (tpModel == null)
             {
                 _Logger.Log(LogFactory.LogType.Info, $"normal template not find {model.Name}.", null);
+                CloseFinalPort();
                 return;
             }
             var tpEditVm = new TemplateEditViewModel();
@@ -423,9 +435,13 @@ namespace MovieMaker.TemplateModule.TemplateProject
                       var m = tpVidieos[i].RawModel;
 
                       // ReplaceClip returns null when the clip's text-effect page or its
-                      // _customize companion is missing. That null is still added to ImportVideos,
-                      // ContentInfo and the action list.
+                      // _customize companion is missing, and the template then fails to load.
                       var cvm = ReplaceClip(m, clipVms[i], i);
+                      if (cvm == null)
+                      {
+                          ShowMsg("Failed to load template.");
+                          return;
+                      }
                       tpEditVm.ImportVideos.Add(cvm);
                       clipVms[i].ContentInfo = cvm;
                       JsonActionBase ac = new JsonActionBase(MovieCommand.TemplateChangeClip, cvm);
@@ -493,7 +509,11 @@ namespace MovieMaker.TemplateModule.TemplateProject
             ld.ShowDialog();
             // A null window means the loader never reached the end of the work, whether from
             // cancellation or a failed send. In that case the editor is not opened.
-            if (canceled || window == null) return;
+            if (canceled || window == null)
+            {
+                CloseFinalPort();
+                return;
+            }
             StringBuilder warningMessage = new StringBuilder();
             if (notexits.Count != 0 || loadMsg.Length != 0)
             {
@@ -530,7 +550,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
             window = null;
             model = null;
             GC.Collect();
-            GC.WaitForFullGCComplete();
+            GC.WaitForPendingFinalizers();
             GC.Collect();
         }
 
@@ -565,7 +585,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
                 if (!File.Exists(newFile)) File.Copy(clipVm.BoxModel.Html, newFile, true);
 
                 var name = Path.GetFileNameWithoutExtension(clipVm.BoxModel.Html);
-                var customizeFilePath = clipVm.BoxModel.Html.Replace(name, $"{name}_customize");
+                var customizeFilePath = Path.Combine(Path.GetDirectoryName(clipVm.BoxModel.Html), $"{name}_customize{Path.GetExtension(clipVm.BoxModel.Html)}");
                 if (!File.Exists(customizeFilePath)) return null;
 
                 var customizeTo = Path.Combine(PathUtils.TempFilesCachPath, Path.GetFileName(customizeFilePath));
@@ -573,6 +593,15 @@ namespace MovieMaker.TemplateModule.TemplateProject
             }
 
             return acc;
+        }
+
+        /// <summary>
+        /// Tells the engine the template session ended, then stops the port it runs on.
+        /// </summary>
+        private void CloseFinalPort()
+        {
+            _IPCContainer.Send(EPort.Final, _IPCContainer.BuildCommand(MovieCommand.NormalProjectTemplateClose), 60000);
+            _IPCContainer.Stop(EPort.Final);
         }
 
         private void ShowMsg(string msg)
