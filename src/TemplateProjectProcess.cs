@@ -81,14 +81,15 @@ namespace MovieMaker.TemplateModule
             }
             if (task == null)
             {
+                var token = tokenSource.Token;
                 task = Task.Factory.StartNew(param =>
                 {
                     var templateData = param as TemplateEditViewModel;
                     if (templateData != null)
                     {
-                        RunThread(templateData);
+                        RunThread(templateData, token);
                     }
-                }, templateEditVM, tokenSource.Token);
+                }, templateEditVM, token);
             }
 
         }
@@ -98,19 +99,17 @@ namespace MovieMaker.TemplateModule
         /// task finishes when this method reaches its first await, not when the save loop ends. The
         /// loop is stopped only through tokenSource, never by waiting on task.
         /// </summary>
-        private async void RunThread(object templateData)
+        private async void RunThread(object templateData, CancellationToken token)
         {
             var templateEditVM = templateData as TemplateEditViewModel;
             if (templateEditVM == null)
             {
                 return;
             }
-            // The loop ends when the source is cancelled or when StopThread sets the field to
-            // null. The token is read again on each pass, so a later Start that installs a new
-            // source keeps an older loop alive.
-            while (tokenSource != null && !tokenSource.IsCancellationRequested)
+            // The loop ends when the source it was started with is cancelled, so a later Start
+            // that installs a new source ends an older loop.
+            while (!token.IsCancellationRequested)
             {
-                var token = tokenSource.Token;
                 try
                 {
                     // This waits 20 s between save attempts. Cancellation ends the wait early and
@@ -122,7 +121,7 @@ namespace MovieMaker.TemplateModule
                 {
                 }
 
-                if (tokenSource != null && !tokenSource.IsCancellationRequested)
+                if (!token.IsCancellationRequested)
                 {
                     AutoSaveTemplateProject(templateEditVM);
                 }
@@ -176,9 +175,6 @@ namespace MovieMaker.TemplateModule
                 return;
             }
 
-            // The previous backup is removed first, so at most one "Template" auto-save exists at
-            // a time.
-            m_projectManager.DeleteAutoSaveProject("Template");
             var projectModel = templateEditVM.ProjectModel.Clone() as ProjectManagementModel;
             var templateBackFolder = Path.Combine(PathUtils.CachePath, "Backup", "Template");
             if (!Directory.Exists(templateBackFolder))
@@ -216,9 +212,12 @@ namespace MovieMaker.TemplateModule
                 }
             }
             // Building the project can throw and is only logged, so project stays null and
-            // AutoSaved stays false. The next pass tries again.
+            // AutoSaved stays false. The next pass tries again, and the previous backup stays.
             if (project != null)
             {
+                // The previous backup is removed first, so at most one "Template" auto-save exists
+                // at a time.
+                m_projectManager.DeleteAutoSaveProject("Template");
                 var result = SaveProject(project);
                 // The operation is recorded whether or not the save succeeded.
                 m_userOperateData.GeneralOperate("SaveProject", "SaveProject:" + project.CurrentProject.SavePath, false);
@@ -234,7 +233,15 @@ namespace MovieMaker.TemplateModule
                     var autoSavePathonTemp = Path.Combine(PathUtils.RecentProjectsCachePath, project.CurrentProject.Id);
                     if (Directory.Exists(autoSavePathonTemp))
                     {
-                        Copy3D(project.CurrentProject.Id, stages);
+                        // This runs on the auto-save loop, where an error must not escape.
+                        try
+                        {
+                            Copy3D(project.CurrentProject.Id, stages);
+                        }
+                        catch (Exception ex)
+                        {
+                            m_logger.Log(LogFactory.LogType.Warn, "copy 3d template files fail.", ex);
+                        }
                     }
                 }
             }

@@ -24,5 +24,11 @@ namespace MovieMaker.TemplateModule
         /// </summary>
         [DllImport("user32.dll")]
         public static extern bool GetCursorPos(ref POINT point);
+
+        /// <summary>
+        /// Frees a GDI object, such as the handle that Bitmap.GetHbitmap returns.
+        /// </summary>
+        [DllImport("gdi32.dll")]
+        public static extern bool DeleteObject(System.IntPtr hObject);
     }
 }

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using MovieMaker.Models;
 using MovieMaker.Models.JsonModels;
 using MovieMaker.Models.Model.ProjectManagementModel;
 using MovieMaker.Models.Model.Templates;
+using MovieMaker.Stubs;
 using MovieMaker.TemplateModule.Storage.Extensions;
 using Xunit;
 
@@ -31,6 +33,27 @@ namespace MovieMaker.TemplateModule.Tests
             Assert.Equal(new[] { "4s", "1m", "1h" }, clips.Select(c => c.Time));
             Assert.Equal(new[] { true, false, true }, clips.Select(c => c.CanReplace));
             Assert.Equal(new[] { false, false, true }, clips.Select(c => c.CanEditText));
+        }
+
+        [Fact]
+        public void BackgroundSnapshot_GivesTheSlotItsEditStateBack_AlsoWhenItFails()
+        {
+            var stages = new List<StageModel>
+            {
+                new StageModel { Name = "One", Clips = { new ClipNode { ID = "a", Index = 0, Html = "page", CanEditText = true, CanReplace = false } } }
+            };
+            var log = new ListLog();
+            var slot = stages.ToStageViewModel(log, null, null, null, null, new EngineStub()).Single().Clips.Single();
+
+            slot.InitCutBgImg("a", "clip.mp4", "video");
+            Assert.True(slot.CanEditText);
+            Assert.False(slot.CanReplace);
+
+            // A picture that cannot be read faults the snapshot.
+            slot.CutBgImg("a", "missing.png", "image", 2);
+            Assert.True(SpinWait.SpinUntil(() => slot.CanEditText, 5000));
+            Assert.False(slot.CanReplace);
+            Assert.Contains(log.Lines, l => l.StartsWith("Error"));
         }
 
         [Fact]

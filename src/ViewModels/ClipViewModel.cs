@@ -485,7 +485,9 @@ namespace MovieMaker.TemplateModule.ViewModels
         public void CutBgImg(string clipId, string sourceFileAddress, string subCliptype, int StartPosition = 2)
         {
             // Runs off the calling thread. The slot's image snapshot is taken first, then the
-            // background render. Edit and replace stay disabled until both finish.
+            // background render. Edit and replace stay disabled until both finish, and replace
+            // then gets back the state it had.
+            bool canReplace = this.CanReplace;
             Task.Factory.StartNew<Tuple<string, int>>(() =>
             {
                 var xmlFileName = "";
@@ -524,9 +526,14 @@ namespace MovieMaker.TemplateModule.ViewModels
                 return new Tuple<string, int>(xmlFileName, startPosition);
             }).ContinueWith(t =>
             {
-                // A continuation always sees IsCompleted as true. The check does not separate
-                // success from fault.
-                if (t.IsCompleted)
+                // A failed snapshot is logged, and the slot gets edit and replace back.
+                if (t.IsFaulted)
+                {
+                    m_logger.Log(LogType.Error, t.Exception.Message, t.Exception);
+                    this.CanEditText = true;
+                    this.CanReplace = canReplace;
+                }
+                else
                 {
                     var xmlFileName = t.Result.Item1;
                     var startPosition = t.Result.Item2;
@@ -566,7 +573,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                         // Restored only when a background was rendered. Slots without text editing
                         // were never disabled.
                         this.CanEditText = true;
-                        this.CanReplace = true;
+                        this.CanReplace = canReplace;
                     }
                 }
             });
@@ -579,6 +586,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         {
             var xmlFileName = "";
             var startPosition = 0;
+            bool canReplace = this.CanReplace;
             if (this.CanEditText)
             {
                 xmlFileName = (this.Index + 1).ToString();
@@ -620,7 +628,7 @@ namespace MovieMaker.TemplateModule.ViewModels
 
                 m_ipcContainer.Send(EPort.PlayManager, cm1,60000);
                 this.CanEditText = true;
-                this.CanReplace = true;
+                this.CanReplace = canReplace;
             }
         }
 
@@ -646,8 +654,10 @@ namespace MovieMaker.TemplateModule.ViewModels
                     using (Graphics gr = Graphics.FromImage(bitmap))
                     {
                         gr.DrawImage(iSourceImage, new Rectangle(0, 0, width, height), new Rectangle(0, 0, width, height), GraphicsUnit.Pixel);
-                        // Copies through a GDI bitmap handle before saving the PNG.
-                        using (Bitmap tempImage = Bitmap.FromHbitmap(bitmap.GetHbitmap()))
+                        // Copies through a GDI bitmap handle before saving the PNG; the handle is
+                        // deleted afterwards.
+                        IntPtr hBitmap = bitmap.GetHbitmap();
+                        using (Bitmap tempImage = Bitmap.FromHbitmap(hBitmap))
                         {
                             tempImage.Save(toImagePath, ImageFormat.Png);
                             tempImage.Dispose();
@@ -655,6 +665,7 @@ namespace MovieMaker.TemplateModule.ViewModels
 
                             bitmap.Dispose();
                         }
+                        Win32.DeleteObject(hBitmap);
                     }
                 }
             }
@@ -803,20 +814,6 @@ namespace MovieMaker.TemplateModule.ViewModels
                 RawModel = files,
                 IndexOld = Index
             };
-            // The local list is updated before the service replies, so it keeps the new values
-            // even if the command fails.
-            TplEidtVm.ImportVideos.Update(source => source.ID == ContentInfo.ID, (source, upVal) =>
-            {
-                source.In = upVal.In;
-                source.Out = upVal.Out;
-                source.Index = upVal.Index;
-                source.MltService = upVal.MltService;
-                source.Resource = upVal.Resource;
-                source.Title = upVal.Title;
-                source.Type = upVal.Type;
-                source.TrackID = upVal.TrackID;
-                source.RawModel = upVal.RawModel;
-            }, model);
             m_logger.Log(LogType.Debug, "start execute clip import command");
 
             var commandModel = m_ipcContainer.BuildCommand(MovieCommand.ALTERCLIP, model);
@@ -833,6 +830,19 @@ namespace MovieMaker.TemplateModule.ViewModels
                 });
                 return;
             }
+            // The local list takes the new values only once the service has accepted them.
+            TplEidtVm.ImportVideos.Update(source => source.ID == ContentInfo.ID, (source, upVal) =>
+            {
+                source.In = upVal.In;
+                source.Out = upVal.Out;
+                source.Index = upVal.Index;
+                source.MltService = upVal.MltService;
+                source.Resource = upVal.Resource;
+                source.Title = upVal.Title;
+                source.Type = upVal.Type;
+                source.TrackID = upVal.TrackID;
+                source.RawModel = upVal.RawModel;
+            }, model);
             CanTrim = files.Category == MediaType.Videos;
             SetImg(ContentInfo);
             IsUserImport = true;

@@ -292,8 +292,9 @@ namespace MovieMaker.TemplateModule.ViewModels
 
                 // A GUID name keeps temporary copies from separate imports from overwriting each
                 // other.
-                cppProjectFile = Path.Combine(MovieMaker.Common.Utls.PathUtils.TempFilesCachPath, Guid.NewGuid().ToString("n") + Path.GetExtension(cppProjectFile));
-                using (var fs = System.IO.File.Create(cppProjectFile))
+                // The copy is handed back only once it is written; a failure keeps the original.
+                string tempFile = Path.Combine(MovieMaker.Common.Utls.PathUtils.TempFilesCachPath, Guid.NewGuid().ToString("n") + Path.GetExtension(cppProjectFile));
+                using (var fs = System.IO.File.Create(tempFile))
                 {
                     var encoding = new System.Text.UTF8Encoding(false);
                     using (var streamWriter = new System.IO.StreamWriter(fs, encoding))
@@ -302,6 +303,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                         document.Save(streamWriter);
                     }
                 }
+                cppProjectFile = tempFile;
             }
             catch (Exception ex)
             {
@@ -539,6 +541,12 @@ namespace MovieMaker.TemplateModule.ViewModels
                         // The Out of the new clip is rebased to start at 0 and keeps the slot's
                         // length: In 10, Out 109 gives In "0", Out "99".
                         var tempclip = ReplaceClip(item, clipVms[count], count);
+                        if (tempclip == null)
+                        {
+                            // The slot's caption page or one of its copies is missing.
+                            ShowDialog("Failed to load template.");
+                            return;
+                        }
                         tpEditVm.ImportVideos.Add(tempclip);
                         //保存切片中的内容
                         clipVms[count].ContentInfo = tempclip;
@@ -582,6 +590,11 @@ namespace MovieMaker.TemplateModule.ViewModels
                         var defaultFile = clipVms[i].NullFile;
                         ReplaceMaterialModel(item, defaultFile);
                         var tempclip = ReplaceClip(item, clipVms[i], i);
+                        if (tempclip == null)
+                        {
+                            ShowDialog("Failed to load template.");
+                            return;
+                        }
                         tpEditVm.ImportVideos.Add(tempclip);
                         //保存切片中的内容
                         clipVms[i].ContentInfo = tempclip;
@@ -743,7 +756,7 @@ file is corrupted or is too short.");
             // Large clip and thumbnail graphs are released on purpose before this window returns.
             // The collect, wait, collect sequence also clears objects freed by finalizers.
             GC.Collect();
-            GC.WaitForFullGCComplete();
+            GC.WaitForPendingFinalizers();
             GC.Collect();
 
             m_userOperateData.MeterialOperate(UserOperateLogType.Template, data.Name, OperateCommand.Use, "End using template-" + data.Name);
@@ -797,9 +810,10 @@ file is corrupted or is too short.");
                 File.Copy(clipVm.BoxModel.Html, htmlTarget, true);
 
                 string htmlBaseName = Path.GetFileNameWithoutExtension(clipVm.BoxModel.Html);
-                // Replace swaps every occurrence of the base name in the full path, including any
-                // folder names that contain it.
-                string relatedHtml = clipVm.BoxModel.Html.Replace(htmlBaseName, htmlBaseName + "_customize");
+                // The copies sit beside the page, with "_customize" or "_fullscreen" after its name.
+                string htmlFolder = Path.GetDirectoryName(clipVm.BoxModel.Html);
+                string htmlExtension = Path.GetExtension(clipVm.BoxModel.Html);
+                string relatedHtml = Path.Combine(htmlFolder, htmlBaseName + "_customize" + htmlExtension);
                 if (!File.Exists(relatedHtml))
                 {
                     return null;
@@ -807,7 +821,7 @@ file is corrupted or is too short.");
                 string customizeTarget = Path.Combine(PathUtils.TempFilesCachPath, Path.GetFileName(relatedHtml));
                 File.Copy(relatedHtml, customizeTarget, true);
 
-                relatedHtml = clipVm.BoxModel.Html.Replace(htmlBaseName, htmlBaseName + "_fullscreen");
+                relatedHtml = Path.Combine(htmlFolder, htmlBaseName + "_fullscreen" + htmlExtension);
                 if (!File.Exists(relatedHtml))
                 {
                     return null;
@@ -885,9 +899,13 @@ file is corrupted or is too short.");
         public String CheckFile(String filePath)
         {
             String imgFilePath = "";
-            Image image = Image.FromFile(filePath);
-            double width = image.Width;
-            double height = image.Height;
+            double width;
+            double height;
+            using (Image image = Image.FromFile(filePath))
+            {
+                width = image.Width;
+                height = image.Height;
+            }
             if (width > 1920 || height > 1080)
             {
                 if (width > height)
@@ -896,16 +914,18 @@ file is corrupted or is too short.");
                     width = width / rate;
                     height = height / rate;
                 }
-                else if (height > width)
+                else
                 {
                     double rate = height / 1080;
                     width = width / rate;
                     height = height / rate;
                 }
-                Bitmap map = (Bitmap)Image.FromFile(filePath);
-                Image newImage = map.GetThumbnailImage((int)width, (int)height, null, IntPtr.Zero);
-                imgFilePath = Path.Combine(PathUtils.CachePath, "UserImgs", string.Format("{0}.png", Guid.NewGuid()));
-                newImage.Save(imgFilePath, ImageFormat.Png);
+                using (Bitmap map = (Bitmap)Image.FromFile(filePath))
+                using (Image newImage = map.GetThumbnailImage((int)width, (int)height, null, IntPtr.Zero))
+                {
+                    imgFilePath = Path.Combine(PathUtils.CachePath, "UserImgs", string.Format("{0}.png", Guid.NewGuid()));
+                    newImage.Save(imgFilePath, ImageFormat.Png);
+                }
             }
 
             return imgFilePath;
@@ -1073,13 +1093,13 @@ file is corrupted or is too short.");
             var multi = pModel._OperationLogs.FirstOrDefault()._videos.FirstOrDefault() as AddMultClipContent;
             if (multi == null)
             {
-                m_ipcContainer.Start(m_ePort);
+                m_ipcContainer.Stop(m_ePort);
                 return;
             }
             var files = m_fileOpration.GetFilesWithoutAudioAndGifAndTif(true);
             if (files == null || files.Count <= 0)
             {
-                m_ipcContainer.Start(m_ePort);
+                m_ipcContainer.Stop(m_ePort);
                 return;
             }
             var tpEditVm = new TemplateEditViewModel();
@@ -1304,6 +1324,11 @@ file is corrupted or is too short.");
                 AlterMultiClipContent alter = new AlterMultiClipContent(multi, 0, acts);
                 CommandModel cm = m_ipcContainer.BuildCommand(MovieCommand.AlterMultiClip, alter);
                 o = m_ipcContainer.Send(m_ePort, cm).ToBoolean();
+                if (!o)
+                {
+                    ShowDialog("Failed to load template.");
+                    return;
+                }
                 if (canceled) { return; }
 
                 Application.Current.Dispatcher.Invoke(
@@ -1372,7 +1397,7 @@ file is corrupted or is too short.");
             pModel = null;
 
             GC.Collect();
-            GC.WaitForFullGCComplete();
+            GC.WaitForPendingFinalizers();
             GC.Collect();
 
             m_userOperateData.MeterialOperate(UserOperateLogType.Template, tplData.Name, OperateCommand.Use, "End using template-" + tplData.Name);

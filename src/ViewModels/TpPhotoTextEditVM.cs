@@ -85,11 +85,12 @@ namespace MovieMaker.TemplateModule.ViewModels
                     throw new ArgumentException("FontContentBgImg Error");
                 }
 
-                // The Bitmap is never disposed, so the content image file stays open until the
-                // object is finalized.
-                var image = new Bitmap(ContentBgImg);
-                ContentBgImgWidth = image.Width;
-                ContentBgImgHeight = image.Height;
+                // Only the size is read; the image is released at once so its file stays free.
+                using (var image = new Bitmap(ContentBgImg))
+                {
+                    ContentBgImgWidth = image.Width;
+                    ContentBgImgHeight = image.Height;
+                }
 
                 BuildImgPath = Path.Combine(PathUtils.CachePath + clipVM.BoxModel.Html, "3dphotoalbum\\pic", ClipVm.BoxModel.FontBgImg);
 
