@@ -49,11 +49,19 @@ namespace MovieMaker.TemplateModule.Tests
             Assert.True(slot.CanEditText);
             Assert.False(slot.CanReplace);
 
-            // A picture that cannot be read faults the snapshot.
+            // A picture that cannot be read faults the snapshot, which is logged before the slot
+            // gets its state back.
             slot.CutBgImg("a", "missing.png", "image", 2);
-            Assert.True(SpinWait.SpinUntil(() => slot.CanEditText, 5000));
+            Assert.True(SpinWait.SpinUntil(() => Logged(log, "Error") && slot.CanEditText, 5000));
             Assert.False(slot.CanReplace);
-            Assert.Contains(log.Lines, l => l.StartsWith("Error"));
+        }
+
+        private static bool Logged(ListLog log, string type)
+        {
+            lock (log.Lines)
+            {
+                return log.Lines.Any(l => l.StartsWith(type));
+            }
         }
 
         [Fact]
