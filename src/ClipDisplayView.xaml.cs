@@ -163,7 +163,7 @@ namespace MovieMaker.TemplateModule
                     var boundingBox = selfRelToParentRel.Transform(p);
 
                     // Scrolls the list so this tile is brought into view when its progress starts.
-                    if (boundingBox.Y > target.ViewportHeight)
+                    if (boundingBox.Y > target.VerticalOffset + target.ViewportHeight)
                     {
                         target.ScrollToVerticalOffset(boundingBox.Y);
                     }

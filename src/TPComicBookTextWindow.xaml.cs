@@ -181,8 +181,10 @@ namespace MovieMaker.TemplateModule
             if (ClipVm.ID == "Clip0")
             {
                 // The background is reloaded before every redraw, so text from the previous
-                // keystroke is not left on the picture.
+                // keystroke is not left on the picture; the previous picture is released.
+                var oldImage = playPanel.Image;
                 playPanel.Image = System.Drawing.Image.FromFile(Path.Combine(PlayBgPath3d, ClipVm.BoxModel.FontContentBgImg));
+                oldImage?.Dispose();
 
                 Graphics graphics = Graphics.FromImage(playPanel.Image);
                 SolidBrush f_color = new SolidBrush(System.Drawing.Color.FromArgb(221, 50, 16));
@@ -199,11 +201,18 @@ namespace MovieMaker.TemplateModule
                     // A new Graphics starts with no transform, so this second -10 degree rotation
                     // is not added to the first one.
                     Graphics graphics2 = Graphics.FromImage(playPanel.Image);
+                    f_font.Dispose();
                     f_font = new System.Drawing.Font(privateFonts0.Families[0], 68, GraphicsUnit.Pixel);
                     graphics2.RotateTransform(-10);
                     graphics2.DrawString(text[1], f_font, shadow_color, new System.Drawing.Rectangle(800, 434, 230, 90));
                     graphics2.DrawString(text[1], f_font, f_color, new System.Drawing.Rectangle(805, 430, 230, 90));
+                    graphics2.Dispose();
                 }
+                // Each redraw releases its GDI objects.
+                graphics.Dispose();
+                f_font.Dispose();
+                f_color.Dispose();
+                shadow_color.Dispose();
                 playPanel.Refresh();
             }
             if (ClipVm.ID == "Clip1")
@@ -216,7 +225,9 @@ namespace MovieMaker.TemplateModule
             }
             if (ClipVm.ID == "Clip4")
             {
+                var oldImage = playPanel.Image;
                 playPanel.Image = System.Drawing.Image.FromFile(Path.Combine(PlayBgPath3d, ClipVm.BoxModel.FontContentBgImg));
+                oldImage?.Dispose();
                 Graphics graphics = Graphics.FromImage(playPanel.Image);
                 SolidBrush f_color = new SolidBrush(System.Drawing.Color.FromArgb(53, 25, 2));
                 System.Drawing.FontStyle fontStyle = System.Drawing.FontStyle.Regular;
@@ -228,16 +239,24 @@ namespace MovieMaker.TemplateModule
                 if (text.Count == 2)
                 {
                     Graphics graphics2 = Graphics.FromImage(playPanel.Image);
+                    f_color.Dispose();
+                    f_font.Dispose();
                     f_color = new SolidBrush(System.Drawing.Color.FromArgb(251, 241, 193));
                     f_font = new System.Drawing.Font(privateFonts1.Families[0], 58, GraphicsUnit.Pixel);
                     graphics2.RotateTransform(1);
                     graphics2.DrawString(text[1], f_font, f_color, new System.Drawing.Rectangle(240, 160, 395, 70));
+                    graphics2.Dispose();
                     playPanel.Refresh();
                 }
+                graphics.Dispose();
+                f_font.Dispose();
+                f_color.Dispose();
             }
             if (ClipVm.ID == "Clip7" || ClipVm.ID == "Clip6")
             {
+                var oldImage = playPanel.Image;
                 playPanel.Image = System.Drawing.Image.FromFile(Path.Combine(PlayBgPath3d, ClipVm.BoxModel.FontContentBgImg));
+                oldImage?.Dispose();
                 Graphics graphics = Graphics.FromImage(playPanel.Image);
                 SolidBrush f_color = new SolidBrush(System.Drawing.Color.FromArgb(28, 28, 29));
                 System.Drawing.FontStyle fontStyle = System.Drawing.FontStyle.Regular;
@@ -249,6 +268,8 @@ namespace MovieMaker.TemplateModule
                 if (text.Count == 2)
                 {
                     Graphics graphics2 = Graphics.FromImage(playPanel.Image);
+                    f_color.Dispose();
+                    f_font.Dispose();
                     f_color = new SolidBrush(System.Drawing.Color.FromArgb(255, 255, 255));
                     // The second line uses the other bundled font (privateFonts0) at 72 px,
                     // matching lbl3d8s in SetLableFontFamily.
@@ -256,8 +277,12 @@ namespace MovieMaker.TemplateModule
 
                     graphics2.RotateTransform(6);
                     graphics2.DrawString(text[1], f_font, f_color, new System.Drawing.Rectangle(690, 95, 610, 90));
+                    graphics2.Dispose();
                     playPanel.Refresh();
                 }
+                graphics.Dispose();
+                f_font.Dispose();
+                f_color.Dispose();
             }
         }
 
@@ -413,7 +438,9 @@ namespace MovieMaker.TemplateModule
         /// </summary>
         public void WriteImgText(string text, System.Drawing.SolidBrush solidBrush, System.Drawing.FontFamily fontFamily, int fontSize, int rotateTransform, System.Drawing.Rectangle rec, bool isBlod)
         {
+            var oldImage = playPanel.Image;
             playPanel.Image = System.Drawing.Image.FromFile(Path.Combine(PlayBgPath3d, ClipVm.BoxModel.FontContentBgImg));
+            oldImage?.Dispose();
             Graphics graphics = Graphics.FromImage(playPanel.Image);
             SolidBrush f_color = solidBrush;
             Font f_font;
@@ -430,6 +457,9 @@ namespace MovieMaker.TemplateModule
 
             graphics.RotateTransform(rotateTransform);
             graphics.DrawString(text, f_font, f_color, rec);
+            graphics.Dispose();
+            f_font.Dispose();
+            f_color.Dispose();
             playPanel.Refresh();
         }
 

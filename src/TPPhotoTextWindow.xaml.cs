@@ -194,14 +194,14 @@ namespace MovieMaker.TemplateModule
                 // Layout must run with the new transform before rendering, or the bitmap shows the
                 // old state.
                 gridForSave.UpdateLayout();
+                // At 96 DPI one device-independent unit equals one pixel, so the PNG matches the
+                // image size. A non-integer width or height text makes int.Parse throw. The error
+                // is then logged before the image file is opened, and the texts below are not
+                // copied.
+                var rtb = new RenderTargetBitmap(int.Parse(ViewModel.ContentBgImgWidth.ToString()), int.Parse(ViewModel.ContentBgImgHeight.ToString()), 96, 96, PixelFormats.Pbgra32);
+                rtb.Render(gridForSave);
                 using (var fs = new FileStream(ViewModel.BuildImgPath, FileMode.Create))
                 {
-                    // At 96 DPI one device-independent unit equals one pixel, so the PNG matches
-                    // the image size. A non-integer width or height text makes int.Parse throw.
-                    // The error is then logged, and the texts below are not copied.
-                    var rtb = new RenderTargetBitmap(int.Parse(ViewModel.ContentBgImgWidth.ToString()), int.Parse(ViewModel.ContentBgImgHeight.ToString()), 96, 96, PixelFormats.Pbgra32);
-                    rtb.Render(gridForSave);
-
                     var bme = new System.Windows.Media.Imaging.PngBitmapEncoder();
                     bme.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
                     bme.Save(fs);
@@ -220,6 +220,8 @@ namespace MovieMaker.TemplateModule
             catch (Exception ex)
             {
                 m_logger.Log(LogType.Error, ex.StackTrace, ex);
+                // The caller then takes nothing as saved.
+                isUpdateText = 0;
             }
             // The window closes on both success and failure.
             Close();

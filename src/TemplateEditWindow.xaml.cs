@@ -809,8 +809,10 @@ namespace MovieMaker.TemplateModule
                     }
                     else
                     {
+                        // Each held-back report raises count; once the player trails the thumb by
+                        // count frames or less, the thumb follows it anyway.
                         count++;
-                        if (e.CurrentFrameNo - pBarPro.Value >= count)
+                        if (pBarPro.Value - e.CurrentFrameNo <= count)
                         {
                             pBarPro.Value = e.CurrentFrameNo;
                             moveParam = 0;
@@ -1105,7 +1107,7 @@ namespace MovieMaker.TemplateModule
             var thumbManager = new ThumbManager(m_logger, PathUtils.ThumbCachePath);
             MaterialModel materialModel = m_fileOpration.GetModelByFileImport(sourcesFile, thumbManager, 0);
             var type = materialModel.Category == MediaType.Pictures ? "image" : "video";
-            var mlt_service = materialModel.Category == MediaType.Pictures ? "freeimage" : "video";
+            var mlt_service = materialModel.Category == MediaType.Pictures ? "freeimage" : "avformat";
             audioClip.RawModel.Category = materialModel.Category;
             audioClip.Resource = sourcesFile;
             audioClip.MltService = mlt_service;
@@ -1197,12 +1199,16 @@ namespace MovieMaker.TemplateModule
                 m_logger.Log(LogType.Debug, string.Format("execute changed command {0}. {1}", result.ToString(), commandModelAlert));
                 if (!result)
                 {
-                    m_dialogService.ShowMessageDialog(new DialogOptions()
+                    // The dialog goes through the Dispatcher because this runs off the UI thread.
+                    this.Dispatcher.Invoke(new Action(() =>
                     {
-                        DialogTitle = "Error",
-                        Buttons = ButtonType.OK,
-                        DialogMessage = "Modify slice failed."
-                    });
+                        m_dialogService.ShowMessageDialog(new DialogOptions()
+                        {
+                            DialogTitle = "Error",
+                            Buttons = ButtonType.OK,
+                            DialogMessage = "Modify slice failed."
+                        });
+                    }));
                     return;
                 }
                 // Here the data is synchronised and the player seeks only after the player has
@@ -2015,7 +2021,7 @@ namespace MovieMaker.TemplateModule
             }
             catch (Exception ex)
             {
-
+                m_logger.Log(LogType.Error, ex.Message, ex);
             }
         }
 

@@ -280,11 +280,11 @@ namespace MovieMaker.TemplateModule
             {
                 this.Dispatcher.Invoke(() =>
                 {
-                    // Stop, frame 0 or a window not yet loaded all snap the playhead to 0 instead
-                    // of using OneFrameLen, which may still be 0 before layout.
+                    // Stop, frame 0 or a window not yet loaded all snap the playhead to frame 0
+                    // instead of using OneFrameLen, which may still be 0 before layout.
                     if (PlayManager.Status == PlayStatus.Stop || progressValue == 0 || !this.IsLoaded)
                     {
-                        SliderALeft = 0;
+                        SliderALeft = -SliderWidth / 2;
                         return;
                     }
 
@@ -616,7 +616,7 @@ namespace MovieMaker.TemplateModule
             borderStart.Width = StartPosition * OneFrameLen + thumbColorWidth;
 
             //调整右边块大小
-            double borderEndWidth = canvasActualWidth - borderStart.Width - BlockFrames * OneFrameLen;
+            double borderEndWidth = canvasActualWidth - StartPosition * OneFrameLen - BlockFrames * OneFrameLen;
 
             // End shade is clamped to 0..canvas width; a block reaching the end would otherwise
             // give a negative width, which WPF rejects.
@@ -928,9 +928,8 @@ namespace MovieMaker.TemplateModule
             }
 
             List<IAction> actions = new List<IAction>();
-            // Only sent when both In and Out differ; a move that keeps one of them unchanged is
-            // not sent.
-            if (ClipVm.ContentInfo.In != StartPosition.ToString() && ClipVm.ContentInfo.Out != EndPosition.ToString())
+            // Sent when In or Out differs; a range that keeps both unchanged is not sent.
+            if (ClipVm.ContentInfo.In != StartPosition.ToString() || ClipVm.ContentInfo.Out != EndPosition.ToString())
             {
                 ClipVm.ContentInfo.In = StartPosition.ToString();
                 ClipVm.ContentInfo.Out = EndPosition.ToString();
@@ -1025,9 +1024,8 @@ namespace MovieMaker.TemplateModule
                 m_userOperateData.GeneralOperate("Template Text", "Template Text", false);
             }
 
-            // Same both-differ rule as Photoalbum: changing only one bound saves nothing for the
-            // trim.
-            if (ClipVm.ContentInfo.In != StartPosition.ToString() && ClipVm.ContentInfo.Out != EndPosition.ToString())
+            // Same rule as Photoalbum: the trim is saved when either bound differs.
+            if (ClipVm.ContentInfo.In != StartPosition.ToString() || ClipVm.ContentInfo.Out != EndPosition.ToString())
             {
                 ClipVm.ContentInfo.In = StartPosition.ToString();
                 ClipVm.ContentInfo.Out = EndPosition.ToString();
@@ -1499,13 +1497,17 @@ namespace MovieMaker.TemplateModule
 
         /// <summary>
         /// Points the text filter at the edited HTML file. It is sent to the engine only when
-        /// isUpdate is true, but is always marked changed for the final save. Assumes a text effect
-        /// exists in both lists.
+        /// isUpdate is true, but is always marked changed for the final save. A clip without a
+        /// text effect has nothing to update.
         /// </summary>
         private void UpdateTxtFilter(bool isUpdate = true)
         {
             //更新
-            var sourceFind = m_txtFilter.FirstOrDefault();
+            var sourceFind = m_txtFilter?.FirstOrDefault();
+            if (sourceFind == null)
+            {
+                return;
+            }
             var filterInfo = FilterInfo.FirstOrDefault(a => a.ID == sourceFind.ID);
 
             //替换html信息

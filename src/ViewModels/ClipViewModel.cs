@@ -414,7 +414,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         {
 
             var subCliptype = item.Category == MediaType.Pictures ? "image" : "video";
-            var mltservice = item.Category == MediaType.Pictures ? "freeimage" : "video";
+            var mltservice = item.Category == MediaType.Pictures ? "freeimage" : "avformat";
             // The sub-clip is found by the template content's ID. If none matches, the import is
             // dropped without a message.
             var sel = TplEidtVm.AddMultContent.SubClips.FirstOrDefault(a => a.ID == TpContentInfo.ID);

@@ -952,7 +952,7 @@ file is corrupted or is too short.");
         private AddMultClipContent.SubClip ReplaceSubClip(MaterialModel item, ClipViewModel clipViewModel)
         {
             string type = item.Category == MediaType.Pictures ? "image" : "video";
-            string mlt = item.Category == MediaType.Pictures ? "freeimage" : "video";
+            string mlt = item.Category == MediaType.Pictures ? "freeimage" : "avformat";
             var temp = clipViewModel.TpContentInfo as AddMultClipContent.SubClip;
             temp.RawModel = item;
             temp.Resource = item.PreviewPath;
