@@ -532,9 +532,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
             window.ShowDialog();
             // Once the editor closes, the engine is told the template session ended and then the
             // port is stopped. Keep this order, because Send needs the port still running.
-            CommandModel cmd_normal_close = _IPCContainer.BuildCommand(MovieCommand.NormalProjectTemplateClose);
-            _IPCContainer.Send(EPort.Final, cmd_normal_close, 60000);
-            _IPCContainer.Stop(EPort.Final);
+            CloseFinalPort();
             // The references are dropped and the clip view models are disposed before the forced
             // collections. The collect, wait, collect sequence then lets objects freed by
             // finalizers be reclaimed in the second pass.
