@@ -10,7 +10,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Captions and music that the editor changes (jobs 13 and 14).
+    /// Captions and music that the editor changes.
     /// </summary>
     public class EditorTests
     {

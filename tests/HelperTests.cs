@@ -8,7 +8,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Thumbnails for imports, and the line arithmetic of the caption editor (jobs 11 and 13).
+    /// Thumbnails for imports, and the line arithmetic of the caption editor.
     /// </summary>
     public class HelperTests
     {

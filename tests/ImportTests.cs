@@ -8,7 +8,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 11: a video imported into a slot is read for its length and size.
+    /// A video imported into a slot is read for its length and size.
     /// </summary>
     public class ImportTests
     {

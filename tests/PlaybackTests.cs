@@ -12,7 +12,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 10: the editor's playback through the play manager, with the engine stand-in behind it.
+    /// The editor's playback through the play manager, with the engine stand-in behind it.
     /// </summary>
     public class PlaybackTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 19: the storage steps that AbsProjectManager wraps report failure instead of throwing.
+    /// The storage steps that AbsProjectManager wraps report failure instead of throwing.
     /// </summary>
     public class ProjectStorageTests
     {

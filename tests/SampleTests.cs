@@ -13,7 +13,7 @@ namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
     /// The samples that ship with the program: Holiday's caption, as DoNextCmd and the caption
-    /// window take it, and the photo album (job 8), as DoNextAdpter takes it.
+    /// window take it, and the photo album, as DoNextAdpter takes it.
     /// </summary>
     public class SampleTests
     {

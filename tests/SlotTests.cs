@@ -12,7 +12,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 11: the editor's slots, and the clip rules that storage rests on.
+    /// The editor's slots, and the clip rules that storage rests on.
     /// </summary>
     public class SlotTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 6: a catalog template is listed as not downloaded, then downloaded over HTTP, unpacked
+    /// A catalog template is listed as not downloaded, then downloaded over HTTP, unpacked
     /// and registered, as DnldElement does it.
     /// </summary>
     public class TemplateDownloadTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace MovieMaker.TemplateModule.Tests
 {
     /// <summary>
-    /// Job 20: a saved project becomes a template, which the repository then lists.
+    /// A saved project becomes a template, which the repository then lists.
     /// </summary>
     public class TemplateGenerationTests
     {
@@ -70,21 +70,21 @@ namespace MovieMaker.TemplateModule.Tests
             {
                 var service = new VideoTemplateService(new ListLog());
 
-                Assert.True(service.GenerateTemplate("tpl_job20", Project(files)));
+                Assert.True(service.GenerateTemplate("tpl_generated", Project(files)));
 
-                string dir = Path.Combine(PathUtils.CachePath, "TmpTpl", "tpl_job20");
+                string dir = Path.Combine(PathUtils.CachePath, "TmpTpl", "tpl_generated");
                 Assert.Equal(dir, service.SavePath);
-                foreach (string name in new[] { "tpl_job20.xml", "tpl_job20.png", "music.mp3", "project.xml", "Holiday.mmm", "page.html", "page_customize.html", "b.png" })
+                foreach (string name in new[] { "tpl_generated.xml", "tpl_generated.png", "music.mp3", "project.xml", "Holiday.mmm", "page.html", "page_customize.html", "b.png" })
                 {
                     Assert.True(File.Exists(Path.Combine(dir, name)), name);
                 }
 
                 // The repository reads the template from a category folder of the templates folder.
                 string templates = Path.Combine(files.Folder, "Templates");
-                FileSystem.CopyFolder(dir, Path.Combine(templates, "Travel", "tpl_job20"), null);
+                FileSystem.CopyFolder(dir, Path.Combine(templates, "Travel", "tpl_generated"), null);
                 var model = new TemplateRepository(new ListLog(), templates).GetAllTpls().Single();
 
-                Assert.Equal("tpl_job20", model.Name);
+                Assert.Equal("tpl_generated", model.Name);
                 Assert.Equal("Travel", model.TpCatelog);
                 // DoNextCmd reads the template's project with the Newtonsoft provider.
                 var copy = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(model.ProjectFile);
@@ -97,7 +97,7 @@ namespace MovieMaker.TemplateModule.Tests
                 Assert.True(clips[0].CanReplace);
                 Assert.True(File.Exists(clips[0].NullFile));
                 Assert.False(clips[1].CanReplace);
-                Assert.Equal(Path.Combine(templates, "Travel", "tpl_job20", "b.png"), clips[1].NullFile);
+                Assert.Equal(Path.Combine(templates, "Travel", "tpl_generated", "b.png"), clips[1].NullFile);
                 Assert.True(File.Exists(clips[1].Html));
             }
         }
