@@ -122,7 +122,7 @@ namespace MovieMaker.TemplateModule
         /// Source files for the test builders.
         /// </summary>
         private string defaultPicPath = @"C:\Users\user\Desktop\new folder\02.jpg";
-        private string defalutBgmPath = @"C:\MMK\SolreVio Movie Maker\bin\Release\Configs\TP\Family&Friends\Photo Album\bgsound.mp3";
+        private string defaultBgmPath = @"C:\MMK\SolreVio Movie Maker\bin\Release\Configs\TP\Family&Friends\Photo Album\bgsound.mp3";
 
         /// <summary>
         /// Filled by the test builders and by each export; btnCreatePhotoTpl_Click builds its
@@ -208,11 +208,11 @@ namespace MovieMaker.TemplateModule
 
         /// <summary>
         /// For each clip with Html, its text background (FontBgImg) in newPath and
-        /// bg_&lt;Index+1&gt;.png in bgTextPath are replaced by the copies from sourePath. If a
+        /// bg_&lt;Index+1&gt;.png in bgTextPath are replaced by the copies from sourcePath. If a
         /// source file is missing, the target stays deleted. Example: BoxModel.Index 0 uses
         /// bg_1.png.
         /// </summary>
-        public void bgImgCopy3D(string sourePath, string newPath, string bgTextPath)
+        public void bgImgCopy3D(string sourcePath, string newPath, string bgTextPath)
         {
             int Index = 0;
             for (int j = 0; j < this.m_vm.Stages.Count; j++)
@@ -224,13 +224,13 @@ namespace MovieMaker.TemplateModule
                         Index = this.m_vm.Stages[j].Clips[i].BoxModel.Index + 1;
                         File.Delete(Path.Combine(newPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg));
                         File.Delete(Path.Combine(bgTextPath, "bg_" + Index + ".png"));
-                        string imgPath = System.IO.Path.Combine(sourePath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg);
+                        string imgPath = System.IO.Path.Combine(sourcePath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg);
                         if (System.IO.File.Exists(imgPath))
                         {
                             System.IO.File.Copy(imgPath, System.IO.Path.Combine(newPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg));
                         }
 
-                        imgPath = System.IO.Path.Combine(sourePath, "bg_" + Index + ".png");
+                        imgPath = System.IO.Path.Combine(sourcePath, "bg_" + Index + ".png");
                         if (System.IO.File.Exists(imgPath))
                         {
                             System.IO.File.Copy(imgPath, System.IO.Path.Combine(bgTextPath, "bg_" + Index + ".png"));
@@ -244,7 +244,7 @@ namespace MovieMaker.TemplateModule
         /// Copies the current images into the project folder, the reverse of bgImgCopy3D. Both
         /// source files must exist, because File.Copy throws otherwise.
         /// </summary>
-        public void bgImgCopy3DToProject(string soureBgPath, string sourePlayPath, string projectPath)
+        public void bgImgCopy3DToProject(string sourceBgPath, string sourcePlayPath, string projectPath)
         {
             int Index = 0;
             for (int j = 0; j < this.m_vm.Stages.Count; j++)
@@ -256,8 +256,8 @@ namespace MovieMaker.TemplateModule
                         Index = this.m_vm.Stages[j].Clips[i].BoxModel.Index + 1;
                         File.Delete(System.IO.Path.Combine(projectPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg));
                         File.Delete(Path.Combine(projectPath, "bg_" + Index + ".png"));
-                        System.IO.File.Copy(System.IO.Path.Combine(sourePlayPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg), System.IO.Path.Combine(projectPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg));
-                        System.IO.File.Copy(System.IO.Path.Combine(soureBgPath, "bg_" + Index + ".png"), System.IO.Path.Combine(projectPath, "bg_" + Index + ".png"));
+                        System.IO.File.Copy(System.IO.Path.Combine(sourcePlayPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg), System.IO.Path.Combine(projectPath, this.m_vm.Stages[j].Clips[i].BoxModel.FontBgImg));
+                        System.IO.File.Copy(System.IO.Path.Combine(sourceBgPath, "bg_" + Index + ".png"), System.IO.Path.Combine(projectPath, "bg_" + Index + ".png"));
                     }
                 }
             }
@@ -383,7 +383,7 @@ namespace MovieMaker.TemplateModule
                                 if (PlayManager != null)
                                 {
                                     var targetFrame = clipVm.ContentInfo.BeginTime + clipVm.OffsetFrame;
-                                    if (clipVm.TplEidtVm.ProjectModel.TplType == "photoalbum")
+                                    if (clipVm.TplEditVm.ProjectModel.TplType == "photoalbum")
                                     {
                                         if (!string.IsNullOrEmpty(clipVm.BoxModel.UpdateFontReplayId))
                                         {
@@ -599,10 +599,10 @@ namespace MovieMaker.TemplateModule
                 }
             }
 
-            var serializser = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, m_logger);
-            if (serializser != null)
+            var serializer = SerializerFactory.GetSerializer(SerializerProviderType.Xml, m_logger);
+            if (serializer != null)
             {
-                serializser.Serialize(Texts, path);
+                serializer.Serialize(Texts, path);
             }
         }
 
@@ -616,10 +616,10 @@ namespace MovieMaker.TemplateModule
             // A saved text matches when its ClipID and both image margins are equal. Only
             // FontContent and FontSize are taken over; other text properties keep their template
             // values.
-            var serializser = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, m_logger);
-            if (serializser != null)
+            var serializer = SerializerFactory.GetSerializer(SerializerProviderType.Xml, m_logger);
+            if (serializer != null)
             {
-                List<MovieMaker.Models.Model.Templates.Text> Texts = serializser.DeSerialize<List<MovieMaker.Models.Model.Templates.Text>>(path);
+                List<MovieMaker.Models.Model.Templates.Text> Texts = serializer.DeSerialize<List<MovieMaker.Models.Model.Templates.Text>>(path);
                 // A null or empty result leaves the template texts as they are.
                 if (Texts != null && Texts.Count > 0)
                 {
@@ -979,22 +979,22 @@ namespace MovieMaker.TemplateModule
                 int sourceRealLen = int.Parse(source.TpContentInfo.Out) - int.Parse(source.TpContentInfo.In) + 1;
                 int destRealLen = int.Parse(dest.TpContentInfo.Out) - int.Parse(dest.TpContentInfo.In) + 1;
 
-                string sourceResoure = source.ContentInfo.Resource;
+                string sourceResource = source.ContentInfo.Resource;
                 MaterialModel sourceRawModel = source.ContentInfo.RawModel;
 
-                string destResoure = dest.ContentInfo.Resource;
+                string destResource = dest.ContentInfo.Resource;
                 MaterialModel destRawModel = dest.ContentInfo.RawModel;
 
                 // Only the media (Resource and RawModel) change places; each side keeps its own
                 // slot and length.
-                source.ContentInfo.Resource = destResoure;
+                source.ContentInfo.Resource = destResource;
                 source.ContentInfo.In = "0";
                 source.ContentInfo.Out = (sourceRealLen - 1).ToString();
                 source.ContentInfo.RawModel = destRawModel;
                 // Pictures are rendered with freeimage, everything else with avformat.
                 source.ContentInfo.MltService = source.ContentInfo.RawModel.Category == MediaType.Pictures ? "freeimage" : "avformat";
 
-                dest.ContentInfo.Resource = sourceResoure;
+                dest.ContentInfo.Resource = sourceResource;
                 dest.ContentInfo.In = "0";
                 dest.ContentInfo.Out = (destRealLen - 1).ToString();
                 dest.ContentInfo.RawModel = sourceRawModel;
@@ -1018,7 +1018,7 @@ namespace MovieMaker.TemplateModule
                 List<object> addMultClipContents = new List<object>();
                 addMultClipContents.Add(source.ContentInfo.ToAlterClip(source.ContentInfo.In, source.ContentInfo.Out, source.ContentInfo.Index));
                 addMultClipContents.Add(dest.ContentInfo.ToAlterClip(dest.ContentInfo.In, dest.ContentInfo.Out, dest.ContentInfo.Index));
-                source.TplEidtVm.ImportVideos.SynchronousData();
+                source.TplEditVm.ImportVideos.SynchronousData();
                 JsonActionBase jsonActionBase = new JsonActionBase(MovieCommand.AlterClip)
                 {
                     Content = addMultClipContents
@@ -1158,13 +1158,13 @@ namespace MovieMaker.TemplateModule
                 int sourceRealLen = int.Parse(source.TpContentInfo.Out) - int.Parse(source.TpContentInfo.In) + 1;
                 int destRealLen = int.Parse(dest.TpContentInfo.Out) - int.Parse(dest.TpContentInfo.In) + 1;
 
-                string sourceResoure = source.ContentInfo.Resource;
+                string sourceResource = source.ContentInfo.Resource;
                 MaterialModel sourceRawModel = source.ContentInfo.RawModel;
 
-                string destResoure = dest.ContentInfo.Resource;
+                string destResource = dest.ContentInfo.Resource;
                 MaterialModel destRawModel = dest.ContentInfo.RawModel;
 
-                source.ContentInfo.Resource = destResoure;
+                source.ContentInfo.Resource = destResource;
                 source.ContentInfo.In = "0";
                 source.ContentInfo.Out = (sourceRealLen - 1).ToString();
                 source.ContentInfo.RawModel = destRawModel;
@@ -1172,7 +1172,7 @@ namespace MovieMaker.TemplateModule
                 (source.ContentInfo as AddMultClipContent.SubClip).Profile.Height = destRawModel.Height;
                 source.ContentInfo.MltService = source.ContentInfo.RawModel.Category == MediaType.Pictures ? "freeimage" : "avformat";
                 (source.ContentInfo as AddMultClipContent.SubClip).Type = source.ContentInfo.RawModel.Category == MediaType.Pictures ? "image" : "video";
-                dest.ContentInfo.Resource = sourceResoure;
+                dest.ContentInfo.Resource = sourceResource;
                 dest.ContentInfo.In = "0";
                 dest.ContentInfo.Out = (destRealLen - 1).ToString();
                 dest.ContentInfo.RawModel = sourceRawModel;
@@ -1213,7 +1213,7 @@ namespace MovieMaker.TemplateModule
                 }
                 // Here the data is synchronised and the player seeks only after the player has
                 // accepted the swap. The seek goes straight to PlayManager, not through seekCache.
-                source.TplEidtVm.ImportVideos.SynchronousData();
+                source.TplEditVm.ImportVideos.SynchronousData();
                 PlayManager.Seek(source.ContentInfo.BeginTime);
                 source.Checked = true;
                 m_isMoving = false;
@@ -1766,7 +1766,7 @@ namespace MovieMaker.TemplateModule
             // Builds a template from m_log, which the test builders and Export fill. The name is
             // tpl_ plus the current time down to ten-thousandths of a second. The template folder
             // opens only on success.
-            var photoalbumSrvice = new PhotoalbumVideoTplService(m_logger, m_userOperateData);
+            var photoalbumService = new PhotoalbumVideoTplService(m_logger, m_userOperateData);
             var currentProject = new ProjectManagementModel() { TplType = "photoalbum" };
             currentProject._OperationLogs.Add(m_log);
             var xmlFile = "tpl_" + DateTime.Now.ToString("yyyyMMddHHmmssffff");
@@ -1776,10 +1776,10 @@ namespace MovieMaker.TemplateModule
             {
                 CurrentProject = currentProject
             };
-            var isSuccess = photoalbumSrvice.GenerateTemplate(xmlFile, currentProjectManager, EPort.PlayWindow);
+            var isSuccess = photoalbumService.GenerateTemplate(xmlFile, currentProjectManager, EPort.PlayWindow);
             if (isSuccess)
             {
-                photoalbumSrvice.OpenTplPath();
+                photoalbumService.OpenTplPath();
             }
         }
 
@@ -1932,7 +1932,7 @@ namespace MovieMaker.TemplateModule
                     System.Console.WriteLine(">>失败");
                 }
 
-                MaterialModel materialModel = m_fileOpration.GetModelByFileImport(defalutBgmPath, thumbManager, 0);
+                MaterialModel materialModel = m_fileOpration.GetModelByFileImport(defaultBgmPath, thumbManager, 0);
                 AudioClipContent currentClipAduio = new AudioClipContent();
                 List<IAction> actions = new List<IAction>();
                 AddClipContent addClipContent = new AddClipContent
@@ -2186,7 +2186,7 @@ namespace MovieMaker.TemplateModule
 
                 CommandModel commandModel = this.m_ipcContainer.BuildCommand(MovieCommand.CreateTrack);
                 this.m_ipcContainer.Send(EPort.PlayWindow, commandModel);
-                MaterialModel materialModel = m_fileOpration.GetModelByFileImport(defalutBgmPath, thumbManager, 0);
+                MaterialModel materialModel = m_fileOpration.GetModelByFileImport(defaultBgmPath, thumbManager, 0);
                 AudioClipContent currentClipAduio = new AudioClipContent();
                 List<IAction> actions = new List<IAction>();
                 AddClipContent addClipContent = new AddClipContent
@@ -2297,8 +2297,8 @@ namespace MovieMaker.TemplateModule
             this.m_ipcContainer.Send(EPort.PlayWindow, commandModel);
 
 
-            var audoTrack = new AddTrackContent(TrackType.audio, "AudioTrack0", false);
-            commandModel = this.m_ipcContainer.BuildCommand(MovieCommand.AddTrack, audoTrack);
+            var audioTrack = new AddTrackContent(TrackType.audio, "AudioTrack0", false);
+            commandModel = this.m_ipcContainer.BuildCommand(MovieCommand.AddTrack, audioTrack);
             this.m_ipcContainer.Send(EPort.PlayWindow, commandModel);
 
             var subTitleTrack = new AddTrackContent(TrackType.full, "Track1", false);

@@ -31,13 +31,13 @@ namespace MovieMaker.TemplateModule
             // Clips throws.
             models.ForEach(a =>
             {
-                var strageVM = new StageViewModel(a.Name);
+                var stageVM = new StageViewModel(a.Name);
                 a.Clips.ForEach(b =>
                 {
                     var clipVM = new ClipViewModel(b, in_logger, in_thumbService, in_userOperateData, in_dialogService, in_fileOpration, in_ipcContainer);
-                    strageVM.Clips.Add(clipVM);
+                    stageVM.Clips.Add(clipVM);
                 });
-                rs.Add(strageVM);
+                rs.Add(stageVM);
             });
             return rs;
         }

@@ -380,16 +380,16 @@ namespace MovieMaker.TemplateModule
             // between them has to come from the values themselves. Only the first clip of the
             // first stage is read, so at least one stage with one clip is required.
             var sourceBg = Path.Combine(PathUtils.CachePath + stages[0].Clips[0].BoxModel.Html, "3dphoto", "pic");
-            var sourePlayPath = Path.Combine(PathUtils.CachePath + stages[0].Clips[0].BoxModel.Html, "3dphotoalbum", "pic");
+            var sourcePlayPath = Path.Combine(PathUtils.CachePath + stages[0].Clips[0].BoxModel.Html, "3dphotoalbum", "pic");
             var projectPath = Path.Combine(PathUtils.RecentProjectsCachePath, projectId);
-            CopyBackgroundImgToProject(sourceBg, sourePlayPath, projectPath, stages);
+            CopyBackgroundImgToProject(sourceBg, sourcePlayPath, projectPath, stages);
 
             // TextsXml is written inside the same project folder that received the images.
             var textFilePath = Path.Combine(PathUtils.RecentProjectsCachePath, projectId, "TextsXml");
             CreateTextXmlFile(textFilePath, stages);
         }
 
-        private void CopyBackgroundImgToProject(string soureBgPath, string sourePlayPath, string projectPath, ObservableCollection<StageViewModel> stages)
+        private void CopyBackgroundImgToProject(string sourceBgPath, string sourcePlayPath, string projectPath, ObservableCollection<StageViewModel> stages)
         {
             int index = 0;
             for (var i = 0; i < stages.Count; i++)
@@ -400,24 +400,24 @@ namespace MovieMaker.TemplateModule
                     {
                         // Background files are numbered from 1. A box Index of 0 maps to bg_1.png.
                         index = stages[i].Clips[j].BoxModel.Index + 1;
-                        var souceFontBgPath = Path.Combine(sourePlayPath, stages[i].Clips[j].BoxModel.FontBgImg);
+                        var sourceFontBgPath = Path.Combine(sourcePlayPath, stages[i].Clips[j].BoxModel.FontBgImg);
                         var projectFontBgPath = Path.Combine(projectPath, stages[i].Clips[j].BoxModel.FontBgImg);
                         // File.Copy without overwrite throws if the target exists, so the old copy
                         // is removed first. File.Delete does nothing when the file is missing.
                         File.Delete(projectFontBgPath);
                         // A missing source image is skipped, so the project ends up without that
                         // file, not with a stale one.
-                        if (File.Exists(souceFontBgPath))
+                        if (File.Exists(sourceFontBgPath))
                         {
-                            File.Copy(souceFontBgPath, projectFontBgPath);
+                            File.Copy(sourceFontBgPath, projectFontBgPath);
                         }
 
-                        var soureBgImg = Path.Combine(soureBgPath, string.Format("bg_{0}.png", index));
+                        var sourceBgImg = Path.Combine(sourceBgPath, string.Format("bg_{0}.png", index));
                         var projectBgImg = Path.Combine(projectPath, string.Format("bg_{0}.png", index));
                         File.Delete(projectBgImg);
-                        if (File.Exists(soureBgImg))
+                        if (File.Exists(sourceBgImg))
                         {
-                            File.Copy(soureBgImg, projectBgImg);
+                            File.Copy(sourceBgImg, projectBgImg);
                         }
                     }
                 }
@@ -439,7 +439,7 @@ namespace MovieMaker.TemplateModule
                     }
                 }
             }
-            var textSerializer = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, m_logger);
+            var textSerializer = SerializerFactory.GetSerializer(SerializerProviderType.Xml, m_logger);
             // If no serializer is returned, no text file is written and no error is raised.
             if (textSerializer != null)
             {

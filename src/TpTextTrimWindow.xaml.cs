@@ -298,7 +298,7 @@ namespace MovieMaker.TemplateModule
             this.Closed += TpTextTrimWindow_Closed;
             Loaded += TpTextTrimWindow_Loaded;
 
-            m_sliderADragEventQueue = new EventQueue(SiliderADragHandler,30);
+            m_sliderADragEventQueue = new EventQueue(SliderADragHandler,30);
             m_volumSetEventQueue = new EventQueue(VolumChangedHandler, 20);
             m_seekEventQueue = new EventQueue(SeekHandler, 50);
         }
@@ -585,7 +585,7 @@ namespace MovieMaker.TemplateModule
             }
         }
 
-        private void SiliderADragHandler(object obj, object args)
+        private void SliderADragHandler(object obj, object args)
         {
             if (args == null)
                 return;
@@ -739,7 +739,7 @@ namespace MovieMaker.TemplateModule
         /// </summary>
         private List<IAction> InitTrack()
         {
-            if (ClipVm.TplEidtVm == null)
+            if (ClipVm.TplEditVm == null)
             {
                 m_dialogService.ShowMessageDialog(new DialogOptions()
                 {
@@ -934,7 +934,7 @@ namespace MovieMaker.TemplateModule
                 ClipVm.ContentInfo.In = StartPosition.ToString();
                 ClipVm.ContentInfo.Out = EndPosition.ToString();
                 //更新
-                var alertInfo = new AlterMultiClipContent(ClipVm.TplEidtVm.AddMultContent, 0, new List<AddMultClipContent.SubClip>() { ClipVm.ContentInfo as AddMultClipContent.SubClip });
+                var alertInfo = new AlterMultiClipContent(ClipVm.TplEditVm.AddMultContent, 0, new List<AddMultClipContent.SubClip>() { ClipVm.ContentInfo as AddMultClipContent.SubClip });
                 actions.Add(new JsonActionBase(MovieCommand.AlterMultClip, alertInfo));
 
                 //截取图片 重新设置缩略图
@@ -1031,9 +1031,9 @@ namespace MovieMaker.TemplateModule
                 ClipVm.ContentInfo.Out = EndPosition.ToString();
                 // Photo-album templates keep clips in a multi-clip container and need the
                 // multi-clip change; other templates change the clip directly.
-                if (ClipVm.TplEidtVm.ProjectModel.TplType == "photoalbum")
+                if (ClipVm.TplEditVm.ProjectModel.TplType == "photoalbum")
                 {
-                    var alertInfo = new AlterMultiClipContent(ClipVm.TplEidtVm.AddMultContent, 0, new List<AddMultClipContent.SubClip>() { ClipVm.ContentInfo as AddMultClipContent.SubClip });
+                    var alertInfo = new AlterMultiClipContent(ClipVm.TplEditVm.AddMultContent, 0, new List<AddMultClipContent.SubClip>() { ClipVm.ContentInfo as AddMultClipContent.SubClip });
                     actions.Add(new JsonActionBase(MovieCommand.AlterMultClip, alertInfo));
                 }
                 else
@@ -1051,7 +1051,7 @@ namespace MovieMaker.TemplateModule
                     {
                         ClipVm.ContentInfo.RawModel.ThumImagePath = cutpicResult[StartPosition];
                         ClipVm.SetImg(ClipVm.ContentInfo);
-                        if (ClipVm.TplEidtVm.ProjectModel.TplType == "photoalbum")
+                        if (ClipVm.TplEditVm.ProjectModel.TplType == "photoalbum")
                         {
                             ClipVm.CutBgImg(ClipVm.ContentInfo.ID, ClipVm.ContentInfo.Resource, ((AddMultClipContent.SubClip)ClipVm.ContentInfo).Type, StartPosition);
                         }

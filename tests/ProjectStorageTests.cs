@@ -48,7 +48,7 @@ namespace MovieMaker.TemplateModule.Tests
 
         protected override void SaveProjectCore(string savePath, ProjectManagementModel project, EPort in_ePort, bool isAutoSave)
         {
-            SerializerFactory.GetSerilizer(SerializerProviderType.DataContract, Loger).Serialize(project, savePath);
+            SerializerFactory.GetSerializer(SerializerProviderType.DataContract, Loger).Serialize(project, savePath);
         }
 
         protected override void DeleteProjectFile(ProjectManagementModel project)

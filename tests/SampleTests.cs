@@ -34,7 +34,7 @@ namespace MovieMaker.TemplateModule.Tests
             }
 
             // The caption window and the export read the page under the text filter's ID.
-            var log = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(holiday.ProjectFile)._OperationLogs.Single();
+            var log = SerializerFactory.GetSerializer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(holiday.ProjectFile)._OperationLogs.Single();
             var filter = log._videos[0].EffectIds.Single(f => f.RawModel._Type == MaterialType.Text);
             Assert.Equal(name, filter.ID);
             Assert.True(filter.Property.ContainsKey("resource"));
@@ -46,7 +46,7 @@ namespace MovieMaker.TemplateModule.Tests
         public void AlbumSample_HasOneSlotPerSubClip_WithPlaceholdersThatResolve()
         {
             var album = new TemplateRepository(new ListLog()).GetAllTpls().Single(t => t.Name == "Album");
-            var project = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(album.ProjectFile);
+            var project = SerializerFactory.GetSerializer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(album.ProjectFile);
             Assert.Equal("photoalbum", project.TplType);
             var multi = Assert.IsType<AddMultClipContent>(project._OperationLogs.Single()._videos.Single());
 

@@ -46,7 +46,7 @@ namespace MovieMaker.TemplateModule.Tests
         {
             using (var files = new TestFiles())
             {
-                var serializer = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, new ListLog());
+                var serializer = SerializerFactory.GetSerializer(SerializerProviderType.Newtonsoft, new ListLog());
                 string path = Path.Combine(files.Folder, "p.mmm");
 
                 Assert.True(serializer.Serialize(Project(), path));
@@ -69,7 +69,7 @@ namespace MovieMaker.TemplateModule.Tests
         {
             using (var files = new TestFiles())
             {
-                var serializer = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, new ListLog());
+                var serializer = SerializerFactory.GetSerializer(SerializerProviderType.Xml, new ListLog());
                 var entity = new TemplateXmlEntity { Name = "t" };
                 entity.Stages.Add(new StageModel { Name = "s", Clips = { new ClipNode { ID = "c", Texts = { new Text { ClipID = "c", FontSize = 12.5 } } } } });
                 string xml = Path.Combine(files.Folder, "t.xml");
@@ -91,7 +91,7 @@ namespace MovieMaker.TemplateModule.Tests
             using (var files = new TestFiles())
             {
                 var log = new ListLog();
-                var serializer = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, log);
+                var serializer = SerializerFactory.GetSerializer(SerializerProviderType.Newtonsoft, log);
 
                 Assert.Null(serializer.DeSerialize<ProjectManagementModel>(Path.Combine(files.Folder, "none.json")));
                 Assert.Null(serializer.DeSerialize<ProjectManagementModel>(files.Write("bad.json", "{ broken")));

@@ -59,7 +59,7 @@ namespace MovieMaker.TemplateModule.Tests
             };
             project._OperationLogs.Add(log);
             // Written as SaveProjectCore writes it.
-            SerializerFactory.GetSerilizer(SerializerProviderType.DataContract, null).Serialize(project, project.CsharpProjectSavePath);
+            SerializerFactory.GetSerializer(SerializerProviderType.DataContract, null).Serialize(project, project.CsharpProjectSavePath);
             return project;
         }
 
@@ -87,7 +87,7 @@ namespace MovieMaker.TemplateModule.Tests
                 Assert.Equal("tpl_generated", model.Name);
                 Assert.Equal("Travel", model.TpCatelog);
                 // DoNextCmd reads the template's project with the Newtonsoft provider.
-                var copy = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(model.ProjectFile);
+                var copy = SerializerFactory.GetSerializer(SerializerProviderType.Newtonsoft, null).DeSerialize<ProjectManagementModel>(model.ProjectFile);
                 Assert.Equal(new[] { "c1", "c2" }, copy._OperationLogs.Single()._videos.Select(v => v.ID));
                 Assert.True(File.Exists(model.CppProjectFile));
                 Assert.True(File.Exists(model.BgMusic));

@@ -119,7 +119,7 @@ namespace MovieMaker.TemplateModule.Storage
                 tplXmlModel.CsharpFile = Path.GetFileName(projectManager.CurrentProject.CsharpProjectSavePath);
 
                 //获取序列化的工厂
-                ISerializer serializer = SerializerFactory.GetSerilizer(SerializerProviderType.Xml, m_logger);
+                ISerializer serializer = SerializerFactory.GetSerializer(SerializerProviderType.Xml, m_logger);
                 if (serializer == null)
                 {
                     return false;

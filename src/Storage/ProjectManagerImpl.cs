@@ -40,7 +40,7 @@ namespace MovieMaker.TemplateModule.Storage
         readonly string CsharpTplProjectExtName = ".tpl";
         readonly string CppProjectExtName = ".xml";
         readonly string CppProjectName = "project";
-        readonly string RecentPojectExtName = ".projconfig";
+        readonly string RecentProjectExtName = ".projconfig";
         readonly string DefaultMaterial = "hhhhhh";
         readonly string DefaultMusic = "mmmmmm";
 
@@ -632,7 +632,7 @@ namespace MovieMaker.TemplateModule.Storage
         /// </summary>
         protected override CsharpProjectModel OpenProjectCore(string openProjectPath, string projectPath)
         {
-            ISerializer s = SerializerFactory.GetSerilizer(SerializerProviderType.DataContract, Loger);
+            ISerializer s = SerializerFactory.GetSerializer(SerializerProviderType.DataContract, Loger);
 
             if (s == null)
             {
@@ -1570,7 +1570,7 @@ namespace MovieMaker.TemplateModule.Storage
             //校验数据
             VerifyProjectData(project, desFile);
 
-            ISerializer s = MovieMaker.Common.Factory.SerializerFactory.GetSerilizer(SerializerProviderType.DataContract, Loger);
+            ISerializer s = MovieMaker.Common.Factory.SerializerFactory.GetSerializer(SerializerProviderType.DataContract, Loger);
 
             if (s == null)
             {
@@ -2028,9 +2028,9 @@ namespace MovieMaker.TemplateModule.Storage
         /// </summary>
         private string SaveRecent(CsharpProjectModel projectModel, bool isAutoSave)
         {
-            string saveDir = Path.Combine(m_saveDir, Path.GetFileNameWithoutExtension(projectModel.SavePath) + RecentPojectExtName);
+            string saveDir = Path.Combine(m_saveDir, Path.GetFileNameWithoutExtension(projectModel.SavePath) + RecentProjectExtName);
 
-            ISerializer s = SerializerFactory.GetSerilizer(SerializerProviderType.DataContract, Loger);
+            ISerializer s = SerializerFactory.GetSerializer(SerializerProviderType.DataContract, Loger);
 
             if (s == null)
             {
@@ -2264,7 +2264,7 @@ namespace MovieMaker.TemplateModule.Storage
                     DirectoryInfo dirInfo = new DirectoryInfo(item);
                     // Any recent folder without a record counts as abandoned and is deleted
                     // recursively, whatever its other contents.
-                    if (dirInfo?.GetFiles()?.Length == 0 || !Array.Exists(dirInfo.GetFiles(), (t) => string.Equals(Path.GetExtension(t.Name), RecentPojectExtName)))
+                    if (dirInfo?.GetFiles()?.Length == 0 || !Array.Exists(dirInfo.GetFiles(), (t) => string.Equals(Path.GetExtension(t.Name), RecentProjectExtName)))
                     {
                         Loger?.Log(LogType.Info, "delete empty recent project[" + item + "]");
                         try
@@ -2279,7 +2279,7 @@ namespace MovieMaker.TemplateModule.Storage
                 }
             }
 
-            string[] files = Directory.GetFiles(dir, "*" + RecentPojectExtName, SearchOption.AllDirectories);
+            string[] files = Directory.GetFiles(dir, "*" + RecentProjectExtName, SearchOption.AllDirectories);
 
             if (files != null && files.Length != 0)
             {

@@ -95,7 +95,7 @@ namespace MovieMaker.TemplateModule.Storage
                 File.Copy(pModel.CppProjectSavePath, cppSavePath, true);
                 File.Copy(pModel.CsharpProjectSavePath, cSharpSavePath, true);
 
-                var serializer = SerializerFactory.GetSerilizer( SerializerProviderType.Xml,m_logger);
+                var serializer = SerializerFactory.GetSerializer( SerializerProviderType.Xml,m_logger);
                 if (serializer == null)
                     return false;
                 var filePath = Path.Combine(tmpTPlPath, tplEntity.BinFile);
@@ -149,17 +149,17 @@ namespace MovieMaker.TemplateModule.Storage
                 return null;
 
             //获取第一个素材的缩略图
-            var thumbernail = vidClips.FirstOrDefault().RawModel.ThumImagePath;
-            if (!File.Exists(thumbernail))
+            var thumbnail = vidClips.FirstOrDefault().RawModel.ThumImagePath;
+            if (!File.Exists(thumbnail))
             {
                 m_logger.Log(LogType.Warn, "Failed to get thumbnail of the first clip, file does not exist", null);
                 return null;
             }
-            var ext = Path.GetExtension(thumbernail);
+            var ext = Path.GetExtension(thumbnail);
             // The thumbnail is renamed to the template name, keeping its extension, so it cannot
             // clash with copied clip files.
             var thumFileName = Path.Combine(saveDir, tpName + ext);
-            File.Copy(thumbernail, thumFileName, true);
+            File.Copy(thumbnail, thumFileName, true);
             var fileName1 = Path.GetFileName(thumFileName);
             tpl.Image = fileName1;
 

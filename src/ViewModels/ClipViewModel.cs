@@ -41,7 +41,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         /// </summary>
         private static int snapCount;
         private static object lockSnapCount = new object();
-        public TemplateEditViewModel TplEidtVm { get; private set; }
+        public TemplateEditViewModel TplEditVm { get; private set; }
 
 
         public MovieMaker.Models.Model.Templates.ClipNode BoxModel { get; private set; }
@@ -417,7 +417,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             var mltservice = item.Category == MediaType.Pictures ? "freeimage" : "avformat";
             // The sub-clip is found by the template content's ID. If none matches, the import is
             // dropped without a message.
-            var sel = TplEidtVm.AddMultContent.SubClips.FirstOrDefault(a => a.ID == TpContentInfo.ID);
+            var sel = TplEditVm.AddMultContent.SubClips.FirstOrDefault(a => a.ID == TpContentInfo.ID);
             if (sel == null)
             {
                 return;
@@ -430,9 +430,9 @@ namespace MovieMaker.TemplateModule.ViewModels
             sel.Profile.Height = item.Height;
 
             // The 0 and the single-item list tell the service to alter only this sub-clip.
-            var alter = new AlterMultiClipContent(TplEidtVm.AddMultContent, 0, new List<AddMultClipContent.SubClip>() { sel });
+            var alter = new AlterMultiClipContent(TplEditVm.AddMultContent, 0, new List<AddMultClipContent.SubClip>() { sel });
 
-            TplEidtVm.ImportVideos.Update(s => s.ID == ContentInfo.ID, (AddClipContent s, AddClipContent upVal) =>
+            TplEditVm.ImportVideos.Update(s => s.ID == ContentInfo.ID, (AddClipContent s, AddClipContent upVal) =>
             {
                 s.In = upVal.In;
                 s.Out = upVal.Out;
@@ -708,7 +708,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                 return;
             }
             // Other template types are validated but take no further action in this method.
-            if (TplEidtVm.ProjectModel.TplType == "photoalbum")
+            if (TplEditVm.ProjectModel.TplType == "photoalbum")
             {
                 CmdImportAdpter(files);
             }
@@ -726,7 +726,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             Checked = true;
             var tpTimeLength = int.Parse(TpContentInfo.Out) - int.Parse(TpContentInfo.In) + 1;
             var multiFiles = new List<string>();
-            if (TplEidtVm.ProjectModel.TplType == "photoalbum")
+            if (TplEditVm.ProjectModel.TplType == "photoalbum")
             {
                 // Photo albums also exclude TIF files from the picker.
                 multiFiles = m_fileOpration.GetFilesWithoutAudioAndGifAndTif(false);
@@ -785,8 +785,8 @@ namespace MovieMaker.TemplateModule.ViewModels
             }
 
             // Photo albums go through the multi-clip path and skip the rest of this method. That
-            // path does not set TplEidtVm.Changed.
-            if (TplEidtVm.ProjectModel.TplType == "photoalbum")
+            // path does not set TplEditVm.Changed.
+            if (TplEditVm.ProjectModel.TplType == "photoalbum")
             {
                 CmdImportAdpter(files);
                 CanTrim = files.Category == MediaType.Videos;
@@ -831,7 +831,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                 return;
             }
             // The local list takes the new values only once the service has accepted them.
-            TplEidtVm.ImportVideos.Update(source => source.ID == ContentInfo.ID, (source, upVal) =>
+            TplEditVm.ImportVideos.Update(source => source.ID == ContentInfo.ID, (source, upVal) =>
             {
                 source.In = upVal.In;
                 source.Out = upVal.Out;
@@ -850,7 +850,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             System.GC.Collect();
             this.m_userOperateData.SourceMateriaOperate(OperateCommand.Import, files.DisplayName, files.FileFormat, files.FileSize.ToString(), files.Width.ToString() + '*' + files.Height.ToString(), files.FpsLength, "Template import material", files);
             AfterHandler?.Invoke(this, "");
-            TplEidtVm.Changed = true;
+            TplEditVm.Changed = true;
         }
 
         /// <summary>
@@ -897,7 +897,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                 Checked = true;
                 TPPhotoTextWindow textWindow = null;
                 bool? result = null;
-                if (TplEidtVm.ProjectModel.TplType == "photoalbum")
+                if (TplEditVm.ProjectModel.TplType == "photoalbum")
                 {
                     textWindow = new TPPhotoTextWindow(new TpPhotoTextEditVM(this, m_logger));
                     result = textWindow.ShowDialog();
@@ -910,7 +910,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                 }
                 // The photo-album window reports a text-only update with 1. That outcome passes
                 // "1" to AfterHandler and does not mark the template changed.
-                if (TplEidtVm.ProjectModel.TplType == "photoalbum" && textWindow.isUpdateText == 1)
+                if (TplEditVm.ProjectModel.TplType == "photoalbum" && textWindow.isUpdateText == 1)
                 {
                     AfterHandler?.Invoke(this, "1");
                     return;
@@ -918,7 +918,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                 if (result == true)
                 {
                     AfterHandler?.Invoke(this, "");
-                    TplEidtVm.Changed = true;
+                    TplEditVm.Changed = true;
                 }
             }
             catch (Exception ex)
@@ -947,7 +947,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                     if (textWin.DialogResult.Value)
                     {
                         AfterHandler?.Invoke(this, "");
-                        TplEidtVm.Changed = true;
+                        TplEditVm.Changed = true;
                     }
                 }
             }
@@ -967,7 +967,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         /// </summary>
         public void SetTpEditVm(TemplateEditViewModel tpEditVm)
         {
-            TplEidtVm = tpEditVm;
+            TplEditVm = tpEditVm;
             CanTrim = ContentInfo.RawModel.Category == MediaType.Videos;
         }
 
@@ -1012,7 +1012,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             ImgSource = null;
             PlayManager = null;
             TpContentInfo = null;
-            TplEidtVm = null;
+            TplEditVm = null;
         }
     }
 }

@@ -339,7 +339,7 @@ namespace MovieMaker.TemplateModule.ViewModels
                 return;
             }
 
-            ISerializer s = SerializerFactory.GetSerilizer(SerializerProviderType.Newtonsoft, m_logger);
+            ISerializer s = SerializerFactory.GetSerializer(SerializerProviderType.Newtonsoft, m_logger);
 
             if (s == null)
             {
@@ -1168,10 +1168,10 @@ file is corrupted or is too short.");
                         break;
                     }
                     MovieMaker.Models.MaterialModel item = null;
-                    var extenion = Path.GetExtension(files[i]);
-                    if (m_fileOpration.ImageTypeList.Contains(extenion, StringComparer.OrdinalIgnoreCase))
+                    var extension = Path.GetExtension(files[i]);
+                    if (m_fileOpration.ImageTypeList.Contains(extension, StringComparer.OrdinalIgnoreCase))
                     {
-                        if (extenion.ToLower() != ".gif")
+                        if (extension.ToLower() != ".gif")
                         {
                             // originPath is a temporary PNG copy, while sourceFile keeps the
                             // user's original path.

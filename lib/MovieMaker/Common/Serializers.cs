@@ -41,7 +41,7 @@ namespace MovieMaker.Common.Factory
 {
     public static class SerializerFactory
     {
-        public static ISerializer GetSerilizer(SerializerProviderType type, ILog logger)
+        public static ISerializer GetSerializer(SerializerProviderType type, ILog logger)
         {
             switch (type)
             {
