@@ -133,15 +133,15 @@ namespace MovieMaker.TemplateModule
         {
             // Only the first two lines are used. Later lines are dropped, and ShowLableText writes
             // the editor text back without them.
-            string[] text2 = Regex.Split(t_memoEdit.Text, "\r\n", RegexOptions.IgnoreCase);
-            List<string> text3 = new List<string>();
-            for (int i = 0; i < text2.Length; i++)
+            string[] lines = Regex.Split(t_memoEdit.Text, "\r\n", RegexOptions.IgnoreCase);
+            List<string> shownLines = new List<string>();
+            for (int i = 0; i < lines.Length; i++)
             {
-                text3.Add(text2[i]);
+                shownLines.Add(lines[i]);
                 if (i == 1)
                     break;
             }
-            SetText(text3);
+            SetText(shownLines);
 
             // Set to 1 on every edit, including the initial fill from the constructor. Only
             // btnClose_Click resets it to 0, so a reader can tell a confirmed dialog from a
@@ -152,23 +152,23 @@ namespace MovieMaker.TemplateModule
             // here gets an image redraw but no label check and no trimming.
             if (ClipVm.ID == "Clip0")
             {
-                ShowLableText(lbl3d1, lbl3d1_1, text3, lbl3d1s, lbl3d1s_1, 2);
+                ShowLableText(lbl3d1, lbl3d1_1, shownLines, lbl3d1s, lbl3d1s_1, 2);
             }
             else if (ClipVm.ID == "Clip1")
             {
-                ShowLableText(lbl3d2, null, text3, null, null, 1);
+                ShowLableText(lbl3d2, null, shownLines, null, null, 1);
             }
             else if (ClipVm.ID == "Clip3")
             {
-                ShowLableText(lbl3d4, null, text3, null, null, 1);
+                ShowLableText(lbl3d4, null, shownLines, null, null, 1);
             }
             if (ClipVm.ID == "Clip4")
             {
-                ShowLableText(lbl3d5, null, text3, lbl3d5s, null, 2);
+                ShowLableText(lbl3d5, null, shownLines, lbl3d5s, null, 2);
             }
             if (ClipVm.ID == "Clip7" || ClipVm.ID == "Clip6")
             {
-                ShowLableText(lbl3d8, null, text3, lbl3d8s, null, 2);
+                ShowLableText(lbl3d8, null, shownLines, lbl3d8s, null, 2);
             }
         }
 
@@ -411,10 +411,10 @@ namespace MovieMaker.TemplateModule
         public void InitText()
         {
             List<string> tempText = new List<string>();
-            string[] text2 = Regex.Split(ClipVm.BoxModel.FontContent, ",", RegexOptions.IgnoreCase);
-            for (int i = 0; i < text2.Length; i++)
+            string[] parts = Regex.Split(ClipVm.BoxModel.FontContent, ",", RegexOptions.IgnoreCase);
+            for (int i = 0; i < parts.Length; i++)
             {
-                tempText.Add(text2[i]);
+                tempText.Add(parts[i]);
             }
             ClipVm.Texts = tempText;
         }
@@ -505,12 +505,12 @@ namespace MovieMaker.TemplateModule
                 ClipVm.Texts = new List<string>();
             }
             // Splitting on CRLF: text ending with a line break produces a trailing empty entry.
-            string[] text2 = Regex.Split(t_memoEdit.Text, "\r\n", RegexOptions.IgnoreCase);
+            string[] lines = Regex.Split(t_memoEdit.Text, "\r\n", RegexOptions.IgnoreCase);
             ClipVm.Texts.Clear();
 
-            for (int i = 0; i < text2.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
-                ClipVm.Texts.Add(text2[i]);
+                ClipVm.Texts.Add(lines[i]);
             }
 
             this.Close();

@@ -323,7 +323,7 @@ namespace MovieMaker.TemplateModule
         {
         }
 
-        private void btnOK1_Click(object sender, RoutedEventArgs e)
+        private void btnFontSizeInfo_Click(object sender, RoutedEventArgs e)
         {
             
             MessageBox.Show(string.Format("最大字号:{0} 最小字号:{1}  当前字号:{2}", ViewModel.CurrentTextInfo.MaxFontSize, ViewModel.CurrentTextInfo.MinFontSize, ViewModel.CurrentTextInfo.CurFontSize));

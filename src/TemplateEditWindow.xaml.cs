@@ -1417,22 +1417,22 @@ namespace MovieMaker.TemplateModule
         {
             foreach (var val in this.m_vm.ProjectModel._OperationLogs)
             {
-                var millVal = val._videos.FirstOrDefault(v => v.ID == upVal.ID);
-                if (millVal == null && upVal is AddMultClipContent.SubClip)
+                var loggedClip = val._videos.FirstOrDefault(v => v.ID == upVal.ID);
+                if (loggedClip == null && upVal is AddMultClipContent.SubClip)
                 {
-                    millVal = (val._videos.FirstOrDefault() as AddMultClipContent).SubClips.FirstOrDefault(s => s.ID == upVal.ID);
+                    loggedClip = (val._videos.FirstOrDefault() as AddMultClipContent).SubClips.FirstOrDefault(s => s.ID == upVal.ID);
                 }
-                if (millVal != null)
+                if (loggedClip != null)
                 {
-                    millVal.In = upVal.In;
-                    millVal.Out = upVal.Out;
-                    millVal.Index = upVal.Index;
-                    millVal.MltService = upVal.MltService;
-                    millVal.Resource = upVal.Resource;
-                    millVal.Title = upVal.Title;
-                    millVal.Type = upVal.Type;
-                    millVal.TrackID = upVal.TrackID;
-                    millVal.RawModel = upVal.RawModel;
+                    loggedClip.In = upVal.In;
+                    loggedClip.Out = upVal.Out;
+                    loggedClip.Index = upVal.Index;
+                    loggedClip.MltService = upVal.MltService;
+                    loggedClip.Resource = upVal.Resource;
+                    loggedClip.Title = upVal.Title;
+                    loggedClip.Type = upVal.Type;
+                    loggedClip.TrackID = upVal.TrackID;
+                    loggedClip.RawModel = upVal.RawModel;
                 }
             }
         }
@@ -2313,7 +2313,7 @@ namespace MovieMaker.TemplateModule
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void btnTest_Click(object sender, RoutedEventArgs e)
         {
             // Test only: points every sub clip at one image and sends them all in one
             // AlterMultiClip; the result is not used.
@@ -2393,9 +2393,9 @@ namespace MovieMaker.TemplateModule
                     this.PlayManager.Pause();
                 }
 
-                ReplaceMusicVM replaceMusicVM1 = new ReplaceMusicVM(m_vm.ProjectModel._OperationLogs, m_vm.PlayInfoVM.TotalProgress,
+                ReplaceMusicVM replaceMusicVM = new ReplaceMusicVM(m_vm.ProjectModel._OperationLogs, m_vm.PlayInfoVM.TotalProgress,
                     m_logger, m_userOperateData, m_fileOpration, m_ipcContainer);
-                ReplaceMusicView replaceMusicView = new ReplaceMusicView(replaceMusicVM1);
+                ReplaceMusicView replaceMusicView = new ReplaceMusicView(replaceMusicVM);
                 replaceMusicView.Owner = this;
                 // Only a confirmed dialog rewinds to frame 0 and marks the project changed.
                 if (replaceMusicView.ShowDialog().GetValueOrDefault())
@@ -2405,7 +2405,7 @@ namespace MovieMaker.TemplateModule
                     this.m_vm.Changed = true;
                 }
 
-                replaceMusicVM1.Dispose();
+                replaceMusicVM.Dispose();
             }
             catch (Exception ex)
             {

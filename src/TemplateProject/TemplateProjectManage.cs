@@ -46,7 +46,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
         public TemplateProjectManage(IProjectManager projectManager = null)
         {
             // Captures the constructing thread's context so that ShowMsg can marshal dialogs back
-            // to it, including calls made from the background loader in OpenNormal2. Construct
+            // to it, including calls made from the background loader in OpenNormal. Construct
             // this object on the UI thread.
             _Context = SynchronizationContext.Current;
             _Logger = Application.Current.GetService<ILog>();
@@ -86,7 +86,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
             }
             else
             {
-                OpenNormal2(t, isAutoSave, owner);
+                OpenNormal(t, isAutoSave, owner);
             }
         }
 
@@ -324,7 +324,7 @@ namespace MovieMaker.TemplateModule.TemplateProject
             _IPCContainer.Stop(EPort.Final);
         }
 
-        private void OpenNormal2(ProjectManagementModel model, bool isAutoSave, Window owner)
+        private void OpenNormal(ProjectManagementModel model, bool isAutoSave, Window owner)
         {
             bool rs = _IPCContainer.Start(EPort.Final);
             if (!rs)

@@ -995,9 +995,9 @@ file is corrupted or is too short.");
 
         private void DoDownload(object obj)
         {
-            var tmpFeb = obj as MovieMaker.Models.Model.Templates.TemplateModel;
-            tmpFeb.IsDownloading = true;
-            DnldElement(tmpFeb);
+            var template = obj as MovieMaker.Models.Model.Templates.TemplateModel;
+            template.IsDownloading = true;
+            DnldElement(template);
         }
 
         #endregion
@@ -1222,16 +1222,16 @@ file is corrupted or is too short.");
                     }
 
                     //替换工程切片数据
-                    var temp1 = ReplaceSubClip(item, clipVms[count]);
+                    var subClip = ReplaceSubClip(item, clipVms[count]);
                     //替换切片
-                    tpEditVm.ImportVideos.Add(temp1);
-                    clipVms[count].ContentInfo = temp1;
+                    tpEditVm.ImportVideos.Add(subClip);
+                    clipVms[count].ContentInfo = subClip;
 
                     // Slots 2 and 3 always get fixed frame offsets, which means this flow needs at
                     // least four slots, or it throws.
                     clipVms[2].OffsetFrame = 25;
                     clipVms[3].OffsetFrame = 50;
-                    acts.Add(temp1);
+                    acts.Add(subClip);
 
                     //显示缩略图
                     if (clipVms[count].BoxModel.CanReplace)
@@ -1243,7 +1243,7 @@ file is corrupted or is too short.");
                     }
 
                     string type = item.Category == MediaType.Pictures ? "image" : "video";
-                    clipVms[count].InitCutBgImg(temp1.ID, item.PreviewPath, type);
+                    clipVms[count].InitCutBgImg(subClip.ID, item.PreviewPath, type);
 
                     m_userOperateData.SourceMateriaOperate(OperateCommand.Import, item.DisplayName, item.FileFormat, item.FileSize.ToString(),
                         item.Width.ToString() + "*" + item.Height.ToString(), item.FpsLength, "Template import material", item);
@@ -1288,17 +1288,17 @@ file is corrupted or is too short.");
                 //背景音乐
                 if (!string.IsNullOrEmpty(tplData.BgMusic) && File.Exists(tplData.BgMusic))
                 {
-                    var sss = multi.SubClips.LastOrDefault();
-                    var endTime = sss.EndTime;
+                    var lastSubClip = multi.SubClips.LastOrDefault();
+                    var endTime = lastSubClip.EndTime;
                     // The background music is trimmed so it does not play past the end of the last
                     // sub-clip: with In 0, Out 589 and EndTime 400, Out becomes 400.
                     var audioInfo = ReplaceBgMusicPath2(pModel._OperationLogs.FirstOrDefault()._Audios.FirstOrDefault(), tplData.BgMusic);
                     if (audioInfo != null)
                     {
-                        var eiTime = int.Parse(audioInfo.Out);
-                        var iiii = int.Parse(audioInfo.In);
+                        var outTime = int.Parse(audioInfo.Out);
+                        var inTime = int.Parse(audioInfo.In);
                         // 把背景音乐的时长截取成和页面部分一样
-                        if (eiTime - iiii > endTime) { audioInfo.Out = (endTime - iiii).ToString(); }
+                        if (outTime - inTime > endTime) { audioInfo.Out = (endTime - inTime).ToString(); }
 
                         var cm1 = m_ipcContainer.BuildCommand(MovieCommand.AlterClip, audioInfo);
                         if (!m_ipcContainer.Send(m_ePort, cm1).ToBoolean())
@@ -1378,8 +1378,8 @@ file is corrupted or is too short.");
 
             // When the editor closes, the template module is enabled again in the engine and the
             // IPC port is stopped before memory is freed.
-            var cmD = m_ipcContainer.BuildCommand(MovieCommand.SetTemplateModuleEnabled, null, true);
-            m_ipcContainer.Send(m_ePort, cmD);
+            var cmd = m_ipcContainer.BuildCommand(MovieCommand.SetTemplateModuleEnabled, null, true);
+            m_ipcContainer.Send(m_ePort, cmd);
             m_ipcContainer.Stop(m_ePort);
 
             clipVms.ForEach(a =>
