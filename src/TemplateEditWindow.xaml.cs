@@ -46,7 +46,6 @@ using System.Windows.Media;
 
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
-using Sildier = System.Windows.Forms.VScrollBar;
 using MovieMaker.Bll.Interfaces;
 
 namespace MovieMaker.TemplateModule
@@ -2460,8 +2459,7 @@ namespace MovieMaker.TemplateModule
             var _filter1 = new Dictionary<object, object>();
             _filter1.Add("mlt_service", "webvfx");
             _filter1.Add("resource", "TempFiles\\3179ffbcfe1c4f80b25ca1e24e11c9c5_0.HTML");
-            var _content_filter1 = new AddFilterContent();
-            _content_filter1 = new AddFilterContent
+            var _content_filter1 = new AddFilterContent
             {
                 ID = "3179ffbcfe1c4f80b25ca1e24e11c9c5_0",
                 In = "425",

@@ -118,10 +118,8 @@ namespace MovieMaker.TemplateModule.ViewModels
                     return;
                 }
 
-                // Compares references so an overloaded equality on the content type cannot hide a
-                // replacement. Null is ignored, so the slot never loses its content through this
-                // setter.
-                if ((object)value == (object)_contentInfo)
+                // Null is ignored, so the slot never loses its content through this setter.
+                if (value == _contentInfo)
                 {
                     return;
                 }
@@ -161,7 +159,7 @@ namespace MovieMaker.TemplateModule.ViewModels
 
                 // Reference comparison as in ContentInfo. Null is ignored, and no change
                 // notification is raised here.
-                if ((object)value == (object)_tpContentInfo)
+                if (value == _tpContentInfo)
                 {
                     return;
                 }

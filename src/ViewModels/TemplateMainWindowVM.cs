@@ -1210,7 +1210,6 @@ file is corrupted or is too short.");
                             if (originPath != "" && originPath != files[i])
                             {
                                 File.Delete(originPath);
-                                originPath = "";
                                 originPath = sourceFile;
                             }
                             i--;
