@@ -1990,7 +1990,7 @@ namespace MovieMaker.TemplateModule
                     this.m_vm.ImportVideos.Add(clips);
                     // The duration label is in whole seconds at 25 fps, and integer division drops
                     // the rest. Example: In 0 and Out 74 give 74 / 25 = 2 s, shown as "00:02".
-                    int second = (int.Parse(clips.Out) - int.Parse(clips.In)) / 25;
+                    int second = (int.Parse(clips.Out) - int.Parse(clips.In)) / MovieMaker.Bll.Services.PlayManager.FramesPerSecond;
                     TimeSpan ts = new TimeSpan(0, 0, second);
                     int minute = ts.Minutes;
                     int s = ts.Seconds;
@@ -2242,7 +2242,7 @@ namespace MovieMaker.TemplateModule
                 foreach (var clips in m_vm.AddMultContent.SubClips)
                 {
                     this.m_vm.ImportVideos.Add(clips);
-                    int second = (int.Parse(clips.Out) - int.Parse(clips.In)) / 25;
+                    int second = (int.Parse(clips.Out) - int.Parse(clips.In)) / MovieMaker.Bll.Services.PlayManager.FramesPerSecond;
                     TimeSpan ts = new TimeSpan(0, 0, second);
                     int minute = ts.Minutes;
                     int s = ts.Seconds;

@@ -1,6 +1,7 @@
 using MovieMaker.Common.Base;
 using MovieMaker.Common.Factory;
 using MovieMaker.Common.Model;
+using MovieMaker.Bll.Services;
 using MovieMaker.Common.Utls;
 using MovieMaker.Infrastructure;
 using MovieMaker.Infrastructure.Interfaces;
@@ -205,7 +206,7 @@ namespace MovieMaker.TemplateModule.Storage
                 // In and Out are frame numbers at 25 frames per second; e.g. In "0" and Out "1875"
                 // give 75 seconds, written as "01:15". An hour or more counts on in minutes, and a
                 // non-numeric value throws and aborts the export.
-                int seconds = (int.Parse(_.Out) - int.Parse(_.In)) / 25;
+                int seconds = (int.Parse(_.Out) - int.Parse(_.In)) / PlayManager.FramesPerSecond;
                 TimeSpan time = new TimeSpan(0, 0, seconds);
                 int mins = (int)time.TotalMinutes, secds = time.Seconds;
                 string mmss = $"{mins:00}:{secds:00}";

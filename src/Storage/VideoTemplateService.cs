@@ -1,3 +1,4 @@
+using MovieMaker.Bll.Services;
 using MovieMaker.Common.Factory;
 using MovieMaker.Common.Model;
 using MovieMaker.LogFactory;
@@ -173,7 +174,7 @@ namespace MovieMaker.TemplateModule.Storage
                 // whole seconds, e.g. In 0, Out 1510 gives 60 s, shown as "01:00". Integer
                 // division drops the remaining frames, and a non-numeric value throws and fails
                 // the whole template.
-                var usedSeconds = (int.Parse(c.Out) - int.Parse(c.In)) / 25;
+                var usedSeconds = (int.Parse(c.Out) - int.Parse(c.In)) / PlayManager.FramesPerSecond;
 
                 TimeSpan ts = new TimeSpan(0,0,usedSeconds);
                 var min = (int)ts.TotalMinutes;

@@ -307,7 +307,7 @@ namespace MovieMaker.TemplateModule.ViewModels
         /// </summary>
         public string ConvertToString(double time)
         {
-            var oTimeSpan = TimeSpan.FromSeconds(time / 25);
+            var oTimeSpan = TimeSpan.FromSeconds(time / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
 
             if (oTimeSpan.TotalHours >= 1)
             {
@@ -696,7 +696,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             }
             if (files.FpsLength < tpTimeLength)
             {
-                string tips1 = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / 25);
+                string tips1 = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
                 this.m_dialogService.ShowMessageDialog(new DialogOptions()
                 {
                     DialogTitle = "Error",
@@ -771,7 +771,7 @@ namespace MovieMaker.TemplateModule.ViewModels
             {
                 if (files.FpsLength < tpTimeLength)
                 {
-                    string tips1 = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / 25);
+                    string tips1 = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
                     this.m_dialogService.ShowMessageDialog(new DialogOptions()
                     {
                         DialogTitle = "Error",

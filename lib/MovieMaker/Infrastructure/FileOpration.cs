@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using MovieMaker.Bll.Services;
 using MovieMaker.Common.Utls;
 using MovieMaker.Communication;
 using MovieMaker.Communication.ITF;
@@ -107,7 +108,7 @@ namespace MovieMaker.Infrastructure
                 // Length, at 25 frames per second, and size are read from the file itself.
                 using (var media = TagLib.File.Create(path))
                 {
-                    int frames = (int)(media.Properties.Duration.TotalSeconds * 25);
+                    int frames = (int)(media.Properties.Duration.TotalSeconds * PlayManager.FramesPerSecond);
                     if (frames <= 0)
                     {
                         m_logger?.Log(LogType.Warn, "no length in [" + path + "]");
