@@ -44,7 +44,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 
-using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using MovieMaker.Bll.Interfaces;
 
@@ -319,7 +318,7 @@ namespace MovieMaker.TemplateModule
             // Export stays off until the player has loaded the project and missing clips have been
             // relinked.
             this.btnExport.IsEnabled = false;
-            this.Loaded += new RoutedEventHandler((ob, @are) =>
+            this.Loaded += new RoutedEventHandler((s, e) =>
             {
                 loadingBorder.Visibility = Visibility.Visible;
                 // Loading runs off the UI thread so the overlay can show. The overlay is removed
