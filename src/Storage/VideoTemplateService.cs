@@ -161,11 +161,11 @@ namespace MovieMaker.TemplateModule.Storage
             // clash with copied clip files.
             var thumFileName = Path.Combine(saveDir, tpName + ext);
             File.Copy(thumbnail, thumFileName, true);
-            var fileName1 = Path.GetFileName(thumFileName);
-            tpl.Image = fileName1;
+            var thumbName = Path.GetFileName(thumFileName);
+            tpl.Image = thumbName;
 
             // The thumbnail doubles as the template-level placeholder file.
-            tpl.NullFile = fileName1;
+            tpl.NullFile = thumbName;
 
             List<ClipNode> clipNodes = new List<ClipNode>();
             vidClips.ForEach(c =>

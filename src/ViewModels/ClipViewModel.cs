@@ -696,12 +696,12 @@ namespace MovieMaker.TemplateModule.ViewModels
             }
             if (files.FpsLength < tpTimeLength)
             {
-                string tips1 = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
+                string tips = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
                 this.m_dialogService.ShowMessageDialog(new DialogOptions()
                 {
                     DialogTitle = "Error",
                     Buttons = ButtonType.OK,
-                    DialogMessage = tips1,
+                    DialogMessage = tips,
                 });
                 return;
             }
@@ -771,12 +771,12 @@ namespace MovieMaker.TemplateModule.ViewModels
             {
                 if (files.FpsLength < tpTimeLength)
                 {
-                    string tips1 = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
+                    string tips = string.Format("Slice duration cannot be less than {0} seconds.", tpTimeLength / MovieMaker.Bll.Services.PlayManager.FramesPerSecond);
                     this.m_dialogService.ShowMessageDialog(new DialogOptions()
                     {
                         DialogTitle = "Error",
                         Buttons = ButtonType.OK,
-                        DialogMessage = tips1,
+                        DialogMessage = tips,
                     });
                     return;
                 }
